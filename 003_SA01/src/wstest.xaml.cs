@@ -1,0 +1,40 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Windows;
+
+namespace SA01 {
+    public partial class WSTest : Window {
+        WebServer ws;
+        Random R = new Random();
+        public WSTest() {
+            InitializeComponent();
+        }
+
+        private void Btn_Click(object sender, RoutedEventArgs e) {
+            // A new server is created on every click.
+            ws = new WebServer();
+            // Sends 10000 frames of 1000 values in [100, 200) every 20 ms, about 50 per second for
+            // roughly 200 s. Random is used only from this thread.
+            Thread Thr = new Thread(() => {
+                for(int i = 0; i < 10000; i++) {
+                    int[] arr = Enumerable.Repeat(1, 1000).Select((a) => (int) (100 + 100 * R.NextDouble())).ToArray();
+                    // Serialized as {"Category":"ChartData","Data":[...]}. Frames are dropped
+                    // until a client connects.
+                    ws.Send(new ChartMessage<int[]>("ChartData", arr));
+                    Thread.Sleep(20);
+                }
+
+            }) { IsBackground = true };
+            Thr.Start();
+        }
+        public class ChartMessage<T> {
+            public string Category;
+            public T Data;
+            public ChartMessage(string category, T data) {
+                this.Category = category;
+                this.Data = data;
+            }
+        }
+    }
+}

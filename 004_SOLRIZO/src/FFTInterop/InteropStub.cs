@@ -1,0 +1,10 @@
+namespace SOLRIZO.FFTInterop
+{
+    /// <summary>
+    /// Holds no members in the shown code.
+    /// </summary>
+    public class InteropStub
+    {
+
+    }
+}
