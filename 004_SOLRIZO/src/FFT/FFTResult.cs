@@ -50,7 +50,8 @@ namespace SOLRIZO.FFT
 
         /// <summary>
         /// Each name reads as outer band, inner band, outer band; Math maps LRL and RRL to Merge
-        /// with A2B true and LLR and RRL to a band starting at bin 0.
+        /// with A2B true and LLR and RRL to a band starting at bin 0. Maximize keeps the louder
+        /// of A and B in every bin.
         /// </summary>
         public enum MergeMode
         {
@@ -58,6 +59,7 @@ namespace SOLRIZO.FFT
             [SOLRIZO.UI.Tools.Display("RLR")] RLR = 1,
             [SOLRIZO.UI.Tools.Display("LLR")] LLR = 2,
             [SOLRIZO.UI.Tools.Display("RRL")] RRL = 3,
+            [SOLRIZO.UI.Tools.Display("Max")] Maximize = 4,
         }
 
         /// <summary>
@@ -284,6 +286,31 @@ namespace SOLRIZO.FFT
         }
 
         /// <summary>
+        /// Copies into A every bin where B is louder.
+        /// </summary>
+        public static void Maximize(FFTResult A, FFTResult B)
+        {
+            if (A.ResultType == ResultType.Complex)
+            {
+                for (int i = 0; i < A.RE.Length; i++)
+                {
+                    if (B.RE[i] * B.RE[i] + B.IM[i] * B.IM[i] > A.RE[i] * A.RE[i] + A.IM[i] * A.IM[i])
+                    {
+                        A.RE[i] = B.RE[i];
+                        A.IM[i] = B.IM[i];
+                    }
+                }
+            }
+            else
+            {
+                for (int i = 0; i < A.Power.Length; i++)
+                {
+                    A.Power[i] = System.Math.Max(A.Power[i], B.Power[i]);
+                }
+            }
+        }
+
+        /// <summary>
         /// Returns A, which is modified in place; B may also be converted to power. Returns null
         /// only for cross-correlation when either input is not complex.
         /// </summary>
@@ -339,12 +366,12 @@ namespace SOLRIZO.FFT
                     {
                         for (int i = 0; i < A.RE.Length; i++)
                         {
-                            double re = A.RE[i];
-                            double im = A.IM[i];
-                            double re2 = B.RE[i];
-                            double im2 = B.IM[i];
-                            // The denominator is |A|^2, so this quotient is B/A even though the
-                            // operation is named L/R; bins where A is zero are left unchanged.
+                            double re = B.RE[i];
+                            double im = B.IM[i];
+                            double re2 = A.RE[i];
+                            double im2 = A.IM[i];
+                            // The denominator is |B|^2, giving A/B for the operation named L/R;
+                            // bins where B is zero are left unchanged.
                             double sm = re * re + im * im;
                             if (sm != 0)
                             {
@@ -357,12 +384,12 @@ namespace SOLRIZO.FFT
                     {
                         for (int i = 0; i < A.RE.Length; i++)
                         {
-                            double re = B.RE[i];
-                            double im = B.IM[i];
-                            double re2 = A.RE[i];
-                            double im2 = A.IM[i];
-                            // Here the denominator is |B|^2, giving A/B for the operation named
-                            // R/L; bins where B is zero are left unchanged.
+                            double re = A.RE[i];
+                            double im = A.IM[i];
+                            double re2 = B.RE[i];
+                            double im2 = B.IM[i];
+                            // Here the denominator is |A|^2, giving B/A for the operation named
+                            // R/L; bins where A is zero are left unchanged.
                             double sm = re * re + im * im;
                             if (sm != 0)
                             {
@@ -387,7 +414,10 @@ namespace SOLRIZO.FFT
                 {
                     SampleStart = 0;                    
                 }
-                Merge(A, B, SampleStart, SampleStop, (mergeMode == MergeMode.RRL || mergeMode == MergeMode.LRL));
+                if (mergeMode == MergeMode.Maximize)
+                    Maximize(A, B);
+                else
+                    Merge(A, B, SampleStart, SampleStop, (mergeMode == MergeMode.RRL || mergeMode == MergeMode.LRL));
 
             }
             // Power //

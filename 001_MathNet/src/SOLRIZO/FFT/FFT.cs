@@ -6,9 +6,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using System.Runtime.Remoting.Messaging;
 using System.Text;
 using SOLRIZO.UI.Tools;
+using Window = MathNet.Filtering.Windowing.Window;
 
 namespace SOLRIZO.FFT
 {
@@ -19,6 +19,8 @@ namespace SOLRIZO.FFT
         private float[] windowf;
         
         private WindowType currentWindow;
+
+        private WindowType currentWindowF;
 
         public WindowCompensation Compensation;
 
@@ -59,7 +61,7 @@ namespace SOLRIZO.FFT
             [Display("32K")]
             K032 = 1 << 15,
             [Display("65K")]
-            K064 = 1 << 16,
+            FFT65536 = 1 << 16,
             [Display("131K")]
             K131 = 1 << 17,
             [Display("262K")]
@@ -160,6 +162,10 @@ namespace SOLRIZO.FFT
                     return new Kaiser(6);
                 case WindowType.Kaiser70:
                     return new Kaiser(7);
+                case WindowType.KaiserBessel75:
+                    return new Kaiser(7.5);
+                case WindowType.BlackmanHarris7:
+                    return new BlackmanHarris7();
                 case WindowType.FlatTop_HighPerformance:
                     return new FTHP();
                 case WindowType.FlatTop_NotInverted:
@@ -255,6 +261,8 @@ namespace SOLRIZO.FFT
             // The cached window is rebuilt when it is missing for a real window type, when its
             // length or type differs, or when None is now requested over an existing window.
             compute = (window == null) && (windowType != WindowType.None);
+            if (Compensation == null)
+                compute = true;
             if (!compute && window != null)
                 compute = window.Length != N || currentWindow != windowType;
 
@@ -320,10 +328,10 @@ namespace SOLRIZO.FFT
                 compute = true;
 
             if (!compute && windowf != null)
-                compute = windowf.Length != N || currentWindow != windowType;
+                compute = windowf.Length != N || currentWindowF != windowType;
 
             if (!compute)
-                compute = window != null && windowType == WindowType.None;
+                compute = windowf != null && windowType == WindowType.None;
 
             if (compute)
             {
@@ -334,13 +342,13 @@ namespace SOLRIZO.FFT
                     w.Precompute();
                     windowf = w.CopyToArray().Select(a => (float)a).ToArray();
                     Compensation = new WindowCompensation(windowf);
-                    currentWindow = windowType;
+                    currentWindowF = windowType;
                 }
                 else
                 {
                     windowf = null;
                     Compensation = new WindowCompensation(windowType);
-                    currentWindow = windowType;
+                    currentWindowF = windowType;
                 }
             }
 
@@ -403,6 +411,8 @@ namespace SOLRIZO.FFT
             bool compute = false;
 
             compute = (window == null) && (windowType != WindowType.None);
+            if (Compensation == null)
+                compute = true;
             if (!compute && window != null)
                 compute = window.Length != N || currentWindow != windowType;
 
@@ -520,7 +530,7 @@ namespace SOLRIZO.FFT
                     double f = fmin + i * (fmax - fmin) / fsteps;
                     double[] sine = this.Sine(f, N);
 
-                    FFTResult result = fft.ForwardR2C_AVG(44100, sine, windowType, 0, false, ResultType.ReIm);
+                    FFTResult result = fft.ForwardR2C_AVG(44100, sine, windowType, 0, false, ResultType.Complex);
                     
                     List<FTTBin> dls = new List<FTTBin>();
                     for (int j = 0; j < result.IM.Length; j++)
@@ -613,7 +623,7 @@ namespace SOLRIZO.FFT
                     double f = fmin + i * (fmax - fmin) / fsteps;
                     double[] sine = this.Sine(f, N);
 
-                    FFTResult result = fft.ForwardR2C_AVG(44100, sine, wType, 0, false, ResultType.ReIm);
+                    FFTResult result = fft.ForwardR2C_AVG(44100, sine, wType, 0, false, ResultType.Complex);
 
                     List<FTTBin> dls = new List<FTTBin>();
                     for (int j = 0; j < result.IM.Length; j++)
@@ -640,7 +650,7 @@ namespace SOLRIZO.FFT
                 {
                     FFTCorrection.CorrectionData cd = correction.Correct(check[i][0].Pow, check[i][1].Pow, check[i][2].Pow);
 
-                    sb.AppendLine(string.Format("{0}\t{1}\t", check[i][1].dB, check[i][1].Phase) + string.Format("{1}\t{2}\t{3}",check[i][1].dB, cd.dB, cd.F, cd.Phase));
+                    sb.AppendLine(string.Format("{0}\t{1}\t", check[i][1].dB, check[i][1].Phase) + string.Format("{1}\t{2}\t{3}",check[i][1].dB, cd.GainDB, cd.FrequencyOffset, cd.Phase));
                 }
 
                 for (int i = 0; i < check[0].Count; i++)
@@ -740,7 +750,7 @@ namespace SOLRIZO.FFT
                     }
                 }
                 
-                double corr2 = 1.0 / AverageCount;
+                double corr2 = 1.0 / count;
                 if (AverageCount < count )
                     corr2 = 1.0 / (AverageCount+1);
                 for (int i = 0; i < src.Length; i++)
@@ -754,14 +764,24 @@ namespace SOLRIZO.FFT
 
             /// <summary>
             /// Switching between ReIm and power results discards the other accumulator. A length
-            /// change resets the count so that old spectra are not mixed in.
+            /// change or a switch resets the count so that old spectra are not mixed in. A depth
+            /// below 1 leaves the data as it is and starts the next average afresh.
             /// </summary>
             public void Average(FFTResult data, int avgCount)
             {
-                if (data.ResultType == ResultType.ReIm)
+                if (avgCount < 1)
+                {
+                    AverageCount = 0;
+                    RE = IM = P = null;
+                    return;
+                }
+                if (data.ResultType == ResultType.Complex)
                 {
                     if (P != null)
+                    {
                         P = null;
+                        AverageCount = 0;
+                    }
                     if (RE != null)
                     {
                         if (RE.Length != data.RE.Length)
@@ -778,6 +798,7 @@ namespace SOLRIZO.FFT
                     {
                         RE = null;
                         IM = null;
+                        AverageCount = 0;
                     }
                     if (P != null)
                     {
@@ -789,7 +810,7 @@ namespace SOLRIZO.FFT
                     }
                 }
 
-                if (data.ResultType == ResultType.ReIm)
+                if (data.ResultType == ResultType.Complex)
                 {
                     if (RE == null)
                     {
@@ -801,7 +822,7 @@ namespace SOLRIZO.FFT
                 }
 
 
-                if (data.ResultType == ResultType.PowerDecibels)
+                if (data.ResultType == ResultType.Power)
                 {
                     if (P == null)
                     {

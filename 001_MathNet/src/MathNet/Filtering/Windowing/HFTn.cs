@@ -128,8 +128,6 @@ namespace MathNet.Filtering.Windowing
         /// </summary>
         public HFTn(HFTnType type)
         {
-            // coeffs[0] pairs with cos(0), so every window value is shifted by that constant. For
-            // N70, 1 - 1.90796 = -0.90796 is added at every point.
             coeffs = coeffsList[type];
         }
 
@@ -151,9 +149,8 @@ namespace MathNet.Filtering.Windowing
 
                 for(int j=0; j<coeffs.Length; j++)
                 {
-                    // Uses j times the angle step, not j + 1. This is the term that coeffs[0]
-                    // contributes as a constant.
-                    sum += coeffs[j] * Math.Cos(j * a * n);
+                    // coeffs[j] is the weight of the (j + 1)-th harmonic of the angle step.
+                    sum += coeffs[j] * Math.Cos((j + 1) * a * n);
                 }
                 window[i] = sum;
             }
