@@ -6,7 +6,7 @@ using System.Diagnostics;
 using System.Linq;
 using SOLRIZO.Tools;
 using SOLRIZO.Tools.Filters;
-using SOLRIZO.Tools.Filters.DigiBiquadFilters;
+using static SOLRIZO.Tools.Filters.DigiBiquadFilters;
 
 namespace SOLRIZO.Tools
 {

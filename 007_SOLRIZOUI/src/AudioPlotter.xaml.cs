@@ -87,6 +87,8 @@ namespace SOLRIZO.UI
             Impulse,
             Phase,
             FrequencyLinear,
+            Dot,
+            Gradient,
         }
 
         public enum GraphTypes
@@ -1059,14 +1061,14 @@ namespace SOLRIZO.UI
         {
             AxisStorage axis = new AxisStorage();
 
-            if (this.ChartMode == ChartRenderMode.Frequency)
+            if (this.ChartMode == ChartRenderMode.Frequency || this.ChartMode == ChartRenderMode.Dot)
             {
                 axis.X.Add(AxisKind.FrequencyLog, new AxisFreqLog(settings.StartFrequency, settings.StopFrequency));
 
                 axis.Y.Add(AxisKind.Magnitude, new AxisMagnitude(settings.StartMagnitude, settings.EndMagnitude));
             }
 
-            if (this.ChartMode == ChartRenderMode.FrequencyLinear)
+            if (this.ChartMode == ChartRenderMode.FrequencyLinear || this.ChartMode == ChartRenderMode.Gradient)
             {
                 axis.X.Add(AxisKind.FrequencyLinear, new AxisFreqLin(settings.StartFrequency, settings.StopFrequency));
 

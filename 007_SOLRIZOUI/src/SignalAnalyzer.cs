@@ -1023,8 +1023,8 @@ namespace SOLRIZO.UI
                 int posInterpolate = (int)(marker.CenterF / fftResult.BinWidth);
                 int start = (int)(marker.StartF / fftResult.BinWidth);
                 int stop = (int)(marker.StopF / fftResult.BinWidth);
-                double[] data = fftResult.ResultType == FFT.ResultType.I_Q ? fftResult.RE : fftResult.Power;
-                double[] data_im = fftResult.ResultType == FFT.ResultType.I_Q ? fftResult.IM : null;
+                double[] data = fftResult.ResultType == FFT.ResultType.Complex ? fftResult.RE : fftResult.Power;
+                double[] data_im = fftResult.ResultType == FFT.ResultType.Complex ? fftResult.IM : null;
 
 
                 bool Skip = false;
@@ -1033,7 +1033,7 @@ namespace SOLRIZO.UI
 
                 if (start >= XCache.Length) Skip = true;
                 if (stop < 0) Skip = true;
-                if (fftResult.ResultType == FFT.ResultType.I_Q)
+                if (fftResult.ResultType == FFT.ResultType.Complex)
                 {
                     if (XCache.Length != fftResult.RE.Length) Skip = true;
                 }
@@ -1078,9 +1078,9 @@ namespace SOLRIZO.UI
                     // interpolation runs between v_pos and v_pos + 1.
                     if (start > dt) v_pos = start - 1;
 
-                    if (fftResult.ResultType == FFT.ResultType.PowerSpectrum)
+                    if (fftResult.ResultType == FFT.ResultType.Power)
                         interpolate = Interpolate(v_pos, data[v_pos], v_pos + 1, data[v_pos + 1], dt);
-                    if (fftResult.ResultType == FFT.ResultType.I_Q)
+                    if (fftResult.ResultType == FFT.ResultType.Complex)
                         interpolate = Interpolate(v_pos, data[v_pos] * data[v_pos] + data_im[v_pos] * data_im[v_pos], v_pos + 1, data[v_pos + 1] * data[v_pos + 1] + data_im[v_pos + 1] * data_im[v_pos + 1], dt);
 
                     double P = interpolate;
@@ -1095,7 +1095,7 @@ namespace SOLRIZO.UI
                 }
 
 
-                if (!SkipLoop && fftResult.ResultType == FFT.ResultType.PowerSpectrum)
+                if (!SkipLoop && fftResult.ResultType == FFT.ResultType.Power)
                 {
                     
                     for (int i = start; i <= stop; i++)
@@ -1131,7 +1131,7 @@ namespace SOLRIZO.UI
                     }                    
                 }
 
-                if (!SkipLoop && fftResult.ResultType == FFT.ResultType.I_Q)
+                if (!SkipLoop && fftResult.ResultType == FFT.ResultType.Complex)
                 {
                     for (int i = start; i <= stop; i++)
                     {
@@ -1396,7 +1396,7 @@ namespace SOLRIZO.UI
                 }
                 this.Settings = settings.Clone();
 
-                if (fftResult.ResultType == FFT.ResultType.PowerSpectrum)
+                if (fftResult.ResultType == FFT.ResultType.Power)
                     this.Power = fftResult.Power;
                 else
                 {
@@ -1405,8 +1405,8 @@ namespace SOLRIZO.UI
                     this.Im = fftResult.IM;
                 }
 
-                double[] data = fftResult.ResultType == FFT.ResultType.I_Q ? fftResult.RE : fftResult.Power;
-                double[] data_im = fftResult.ResultType == FFT.ResultType.I_Q ? fftResult.IM : null;
+                double[] data = fftResult.ResultType == FFT.ResultType.Complex ? fftResult.RE : fftResult.Power;
+                double[] data_im = fftResult.ResultType == FFT.ResultType.Complex ? fftResult.IM : null;
                 this.SignalPower = fftResult.SignalPower;
                 this.FFTLenght = fftResult.FFTLength;
                 this.Fs = fftResult.Fs;           
@@ -1421,7 +1421,7 @@ namespace SOLRIZO.UI
                     double current = 0;
                     for (int i = 0; i < data.Length; i++)
                     {
-                        if (fftResult.ResultType == FFT.ResultType.I_Q)
+                        if (fftResult.ResultType == FFT.ResultType.Complex)
                             current = data[i] * data[i] + data_im[i] * data_im[i];
                         else
                             current = data[i];

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Numerics;
 using System.Collections;
 using System.ComponentModel;
-using SOLRIZO.UI.ControlPointControl;
+using static SOLRIZO.UI.ControlPointControl;
 
 namespace SOLRIZO.Tools.Filters
 {

@@ -1,4 +1,3 @@
-using DigiBiquadFilters;
 using MathNet.Numerics.LinearAlgebra.Double;
 using MathNet.Numerics.Statistics;
 using System;
@@ -6,9 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using SOLRIZO.Tools.Math;
-using SOLRIZO.UI.Controls.Plotter;
-using SOLRIZO.UI.Panels.AudioPlotter;
 
 namespace SOLRIZO.Tools.Filters
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using SOLRIZO.Tools.Filters;
-using SOLRIZO.Tools.Math;
 
 namespace SOLRIZO.Tools.Filters.Devices
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using SOLRIZO.Tools.Filters;
-using SOLRIZO.Tools.Math;
 
 namespace SOLRIZO.Tools.Filters.Devices
 {

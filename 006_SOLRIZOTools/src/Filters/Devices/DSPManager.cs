@@ -1,5 +1,4 @@
 using SOLRIZO.Tools.Filters;
-using SOLRIZO.Tools.Math;
 
 namespace SOLRIZO.Tools.Filters.Devices
 {

@@ -1,4 +1,3 @@
-using Filters;
 using System.Numerics;
 using SOLRIZO.Tools;
 using static SOLRIZO.Tools.AttributeManager;
