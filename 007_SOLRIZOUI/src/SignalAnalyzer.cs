@@ -694,6 +694,25 @@ namespace SOLRIZO.UI
 
             public bool DeScalloping;
 
+            /// <summary>
+            /// The level in dB that the chart shows for a view sample: its peak, voltage average,
+            /// RMS or RMS per Hz (MagDetector); as noise, the window's ENBW is taken off
+            /// (MagNorm); plus dB_Offset.
+            /// </summary>
+            public double Level(ViewSample sample)
+            {
+                bool noise = MagNorm.Value == MagNormEnum.Noise;
+                double level;
+                switch (MagDetector.Value)
+                {
+                    case MagDetectorEnum.Sample: level = sample.AvgDB; break;
+                    case MagDetectorEnum.RMS: level = noise ? sample.RMSNoiseDB : sample.RMSDB; break;
+                    case MagDetectorEnum.PSD: level = noise ? sample.RMSNoiseDBNorm : sample.RMSDBNorm; break;
+                    default: level = noise ? sample.MaxDB - sample.ENBWDB : sample.MaxDB; break;
+                }
+                return level + dB_Offset;
+            }
+
             public enum FreqScaleEnum
             {
                 [Display("LOG")]
