@@ -88,7 +88,7 @@ namespace SA01
                 fFTAnalyzerController = null;
                 LogPos("fFTAnalyzerController.Dispose");
             }
-            fFTAnalyzerController = new FFTAnalyzerController(CurrentSettings.Analyzer, ap,true);
+            fFTAnalyzerController = new FFTAnalyzerController(CurrentSettings.Analyzer, ap, ap_wave);
             LogPos("new FFTAnalyzer");
 
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Xml.Serialization;
-using SOLRIZO.UI.SignalAnalyzer;
+using static SOLRIZO.UI.SignalAnalyzer;
 using SOLRIZO.UI.Tools;
 
 namespace SA01.FFTAnalyzer
@@ -141,17 +141,10 @@ namespace SA01.FFTAnalyzer
         public readonly double FPS = 260.0;
         public readonly int ThreadCount = 1;
 
-        public enum FFTThreadState {
-            Ready = 0,
-            Starting = 2,
-            Alive = 4,
-            Shutdown = 6
-        }
-
         [XmlIgnore]
-        private volatile FFTThreadState _ProcessingState;
+        private volatile FFTAnalyzerBase.ProcessingStates _ProcessingState;
         [XmlIgnore]
-        public FFTThreadState ProcessingState {
+        public FFTAnalyzerBase.ProcessingStates ProcessingState {
             get {
                 return _ProcessingState;
             }
@@ -164,9 +157,9 @@ namespace SA01.FFTAnalyzer
             }
         }
         [XmlIgnore]
-        private volatile FFTThreadState _RecordingState;
+        private volatile FFTAnalyzerBase.ProcessingStates _RecordingState;
         [XmlIgnore]
-        public FFTThreadState RecordingState {
+        public FFTAnalyzerBase.ProcessingStates RecordingState {
             get {
                 return _RecordingState;
             }
@@ -181,7 +174,7 @@ namespace SA01.FFTAnalyzer
         public bool IsAlive {
             get {
                 // Alive while either the recording or the processing state is anything but Ready.
-                return (RecordingState != FFTThreadState.Ready || this.ProcessingState != FFTThreadState.Ready);
+                return (RecordingState != FFTAnalyzerBase.ProcessingStates.Ready || this.ProcessingState != FFTAnalyzerBase.ProcessingStates.Ready);
             }
         }
         public bool HasWWW {
@@ -245,7 +238,7 @@ namespace SA01.FFTAnalyzer
         private void AnalyzerMode_PropertyChanged(object sender, PropertyChangedEventArgs e) {
             if (e.PropertyName == "Value") {
                 // Phase noise text display follows the mode: on only for phase noise.
-                ScaleInfo.PhaseNoiseTextDisplay = Analyzer.Settings.AnalyzerMode.Value == SignalAnalyzerMode.CRTL_Phase_Noise;
+                ScaleInfo.PhaseNoiseTextDisplay = Analyzer.Settings.AnalyzerMode.Value == SignalAnalyzerMode.PhaseNoise;
             }
         }
 

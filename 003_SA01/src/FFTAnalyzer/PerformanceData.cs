@@ -116,7 +116,7 @@ namespace SA01.FFTAnalyzer
                     // zero. Example: 30 of 120 gives "25.0%".
                     if (Math.Abs(MaxValue) > 0.01)
                     {
-                        Percentage = (100.0 * (Value / MaxValue));
+                        Percentage = (100.0 * (Value / (MaxValue * ValueDivider)));
                         Result = string.Format(FormatNeat, Percentage);
                     }
                 }
@@ -130,7 +130,11 @@ namespace SA01.FFTAnalyzer
                 {
                     FormatNeat = FormatNeat.Replace("{s", "{0");
                     FormatNeat = FormatNeat.Replace("{S", "{1");
-                    Result = string.Format(FormatNeat, nicify(Value), nicify(MaxValue * ValueDivider));
+                    // A number format such as {s:F1} formats the value itself; a plain {s nicifies it.
+                    if (Format.Contains("{s:"))
+                        Result = string.Format(FormatNeat, Value, MaxValue * ValueDivider);
+                    else
+                        Result = string.Format(FormatNeat, nicify(Value), nicify(MaxValue * ValueDivider));
                 }
 
                 DispValue = Result;
@@ -172,6 +176,7 @@ namespace SA01.FFTAnalyzer
                 Value = val;
                 MaxValue = maxVal;
                 CalcDisplayValue();
+                IsVisible = AlwaysOn || (val > 0.01 && maxVal > 0.01);
 
                 HasVisibilityChanges = true;
                 HasChanges = true;

@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using System.Xml.Serialization;
-using SOLRIZO.UI.SignalAnalyzer;
+using static SOLRIZO.UI.SignalAnalyzer;
 using SOLRIZO.UI.Tools;
 
 namespace SA01.FFTAnalyzer {
@@ -20,32 +20,32 @@ namespace SA01.FFTAnalyzer {
                 var mode_str = "OFF";
                 if (Settings != null) {
                     mode_str = Settings.AnalyzerMode.SelectedItem;
-                    if (Settings.AnalyzerMode.Value != SignalAnalyzerMode.OFF && Settings.AnalyzerMode.Value != SignalAnalyzerMode.CRTL_Phase_Noise) {
+                    if (Settings.AnalyzerMode.Value != SignalAnalyzerMode.Off && Settings.AnalyzerMode.Value != SignalAnalyzerMode.PhaseNoise) {
                         // Band lines are shown for every mode except OFF and phase noise; phase
                         // noise gets its own band line below.
                         mode_str += $"\r\n{NicifyHz(Settings.BW_MeasurementStart, 0)}..{NicifyHz(Settings.BW_MeasurementStop, 0)}Hz";
                     }
-                    if(Settings.AnalyzerMode.Value == SignalAnalyzerMode.CRTL_Phase_Noise) {
+                    if(Settings.AnalyzerMode.Value == SignalAnalyzerMode.PhaseNoise) {
                         // The start frequency keeps 3 decimals, so a small offset such as 0.5Hz is
                         // not rounded away; the stop uses 0.
                         mode_str += $"\r\n{NicifyHz(Settings.BW_PN_MeasurementStart, 3)}..{NicifyHz(Settings.BW_PN_MeasurementStop, 0)}Hz";
                     }
-                    if (Settings.AnalyzerMode.Value == SignalAnalyzerMode.MEAS_IMD
-                        || Settings.AnalyzerMode.Value == SignalAnalyzerMode.MEAS_THD
-                        || Settings.AnalyzerMode.Value == SignalAnalyzerMode.MEAS_Carrier) {
+                    if (Settings.AnalyzerMode.Value == SignalAnalyzerMode.IMD
+                        || Settings.AnalyzerMode.Value == SignalAnalyzerMode.THD
+                        || Settings.AnalyzerMode.Value == SignalAnalyzerMode.MultiTone) {
                         mode_str += "\r\nMkr BW: " + NicifyHz(Settings.BW_MeasurementMarker, 0) + "Hz";
                     }
-                    if (Settings.AnalyzerMode.Value == SignalAnalyzerMode.MEAS_Carrier) {
+                    if (Settings.AnalyzerMode.Value == SignalAnalyzerMode.MultiTone) {
                         mode_str += $"\r\nThreshold: {Settings.CarrierThreshold}dB";
                     }
-                    if (Settings.AnalyzerMode.Value == SignalAnalyzerMode.MEAS_THD) {
+                    if (Settings.AnalyzerMode.Value == SignalAnalyzerMode.THD) {
                         // Aggregate throws on an empty sequence, so the Count check must stay
                         // ahead of it whenever no product is checked.
                         if (Settings.THD_Products.Where(a => a.Checked).Count() > 0) {
                             mode_str += $"\r\nH: " + Settings.THD_Products.Where(a => a.Checked).Select(a => a.Name).Aggregate((a, b) => a + "," + b);
                         }
                     }
-                    if (Settings.AnalyzerMode.Value == SignalAnalyzerMode.MEAS_IMD) {
+                    if (Settings.AnalyzerMode.Value == SignalAnalyzerMode.IMD) {
                         // Same guard as for THD: with no checked IMD product the "P:" line is left
                         // out instead of throwing.
                         if (Settings.IMD_Products.Where(a => a.Checked).Count() > 0) {
@@ -64,7 +64,7 @@ namespace SA01.FFTAnalyzer {
         public MeasurementSettings Settings { 
             get; 
             set;
-        } = new MeasurementSettings(canHaveEmptyItem:true);
+        } = new MeasurementSettings(true);
 
         public SA_Analyzer() : base() {
             // Child subscription must come first so nested changes reach ChildPropertyChanged and

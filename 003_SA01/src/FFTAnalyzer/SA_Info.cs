@@ -1,7 +1,7 @@
 using System.Windows;
 using SOLRIZO.FFT;
 using SOLRIZO.SoundIO;
-using SOLRIZO.SoundIO.SoundRecorder;
+using static SOLRIZO.SoundIO.SoundRecorder;
 using SOLRIZO.Tools;
 using SOLRIZO.UI.Tools;
 

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using SOLRIZO.FFT;
 using SOLRIZO.SoundIO;
-using SOLRIZO.SoundIO.SoundRecorder;
+using static SOLRIZO.SoundIO.SoundRecorder;
 using SOLRIZO.UI.Tools;
 
 namespace SA01.FFTAnalyzer
