@@ -808,7 +808,8 @@ namespace SOLRIZO.UI
                 SumSquared = 0;
                 this.NoDataX = 0;
                 NoDataY = 0;
-                this.PrevX = 0;
+                // No group is open before the first bin, so that bin is parked as a group's first.
+                this.PrevX = int.MinValue;
                 this.DataX = 0;
                 this.point = 0;
                 tempX = 0;
@@ -864,8 +865,8 @@ namespace SOLRIZO.UI
 
             /// <summary>
             /// Feeds one FFT bin per call, in bin order, and returns true when the bin opens a new
-            /// pixel group; at that moment Sample describes the group just closed, not the one
-            /// being entered.
+            /// pixel group after another; at that moment Sample describes the group just closed,
+            /// not the one being entered.
             /// </summary>
             public bool Slide(int x, double[] data, double[] data_im, int n)
             {
@@ -1000,7 +1001,19 @@ namespace SOLRIZO.UI
                 this.NoDataX = (int)this.PrevX;
                 PrevX = point;
                 
-                return true;
+                return this.NoDataX != int.MinValue;
+            }
+
+            /// <summary>
+            /// Closes the group still open after the last bin, so Sample describes it.
+            /// </summary>
+            public bool Close()
+            {
+                hasData = !this.isNew;
+                this.NoDataY = tempY;
+                this.NoDataMaxPos = tempMaxPos;
+                this.NoDataX = this.PrevX;
+                return this.NoDataX != int.MinValue;
             }
 
 
@@ -1449,9 +1462,10 @@ namespace SOLRIZO.UI
 
                 var DetectCarriers = new Dictionary<int, double>(100);
                 bool detect = (Settings.AnalyzerMode.Value != SignalAnalyzerMode.Noise && Settings.AnalyzerMode.Value!= SignalAnalyzerMode.Off);
-                for (int i = offset; i < FFTLen; i++)
+                // One step past the last bin closes the last group.
+                for (int i = offset; i <= FFTLen; i++)
                 {
-                    var actual_x = XCache[i - offset];
+                    var actual_x = i < FFTLen ? XCache[i - offset] : maxWidth;
 
                     // Pixels are clamped to the range -1 to maxWidth, so bins outside the view
                     // fall into the edge groups.
@@ -1461,7 +1475,7 @@ namespace SOLRIZO.UI
                     if (actual_x > maxWidth)
                         actual_x = maxWidth;
 
-                    if (slider.Slide(actual_x, data, data_im, i))
+                    if (i < FFTLen ? slider.Slide(actual_x, data, data_im, i) : slider.Close())
                     {
                         var sample = slider.Sample;
                         sample.BinWidth = BinWidth;
@@ -1761,6 +1775,7 @@ namespace SOLRIZO.UI
                 return new ViewSpan()
                 {
                     FFTFreqOffset=spans.Last().FFTFreqOffset,
+                    Fs = spans.Last().Fs,
                     AveragesCount = spans.Sum(a => a.AveragesCount),                    
                     SignalPower = spans.Sum(a => a.SignalPower),
                     Span = SumSpans(csp),
@@ -1803,9 +1818,9 @@ namespace SOLRIZO.UI
             }
 
             /// <summary>
-            /// Moving average over ±width pixels, from index 1 to length - 2; the first and last
-            /// outputs stay 0. Pixels already in spursFilter are replaced by the previous output
-            /// minus prevThreshold, so spurs do not lift the floor.
+            /// Moving average over ±width pixels of data from index 1 on, for every output. Pixels
+            /// already in spursFilter are replaced by the previous output minus prevThreshold, so
+            /// spurs do not lift the floor.
             /// </summary>
             public static double[] Filter(double[] data, int width, HashSet<int> spursFilter,double threshold,double prevThreshold, bool SpursFinder)
             {
@@ -1815,7 +1830,7 @@ namespace SOLRIZO.UI
                 int count = width;
                 double prev = data[1];
 
-                for (int i = 1; i < data.Length - 1; i++)
+                for (int i = 0; i < data.Length; i++)
                 {
                     double sum = 0; //데이타 합 초기화
                     double current=0;
