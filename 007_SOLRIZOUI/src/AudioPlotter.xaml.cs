@@ -30,6 +30,7 @@ namespace SOLRIZO.UI
             {
                 this.SetValue(ThemeProperty, value);
                 this.ThemeSettings = new APThemeSettings(value);
+                this.Griddy.Background = this.ThemeSettings.Background;
                 this.Redraw();
             }
         }
@@ -356,8 +357,8 @@ namespace SOLRIZO.UI
                 while (curBigLbl <= roundedStop)
                 {
                     // Each entry is "value,flag,text". Here value and text are the same number,
-                    // formatted with at most three decimals and without a unit.
-                    ret.Add(string.Format("{0:0.###},y,{1:0.###}", curBigLbl, curBigLbl));
+                    // formatted with at most three decimals, a '.' separator and no unit.
+                    ret.Add(string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.###},y,{1:0.###}", curBigLbl, curBigLbl));
                     decimal curSmallLbl = curBigLbl + pickedSmallGridRank;
                     // Small labels fill the gap up to the next big label. Any that fall past the
                     // rounded stop are dropped, so the last entry is always a big label.
@@ -367,7 +368,7 @@ namespace SOLRIZO.UI
                         // list.
                         if (curSmallLbl <= roundedStop)
                         {
-                            ret.Add(string.Format("{0:0.###},n,{1:0.###}", curSmallLbl, curSmallLbl));
+                            ret.Add(string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.###},n,{1:0.###}", curSmallLbl, curSmallLbl));
                         }
                         curSmallLbl = curSmallLbl + pickedSmallGridRank;
                     }
@@ -430,8 +431,9 @@ namespace SOLRIZO.UI
             public AxisFreqLin(FreqStart StartFrequency, FreqStop StopFrequency)
             {
                 Labels.Clear();
+                // The sub-hertz FreqStart codes -10 and -1 start at 0.01 and 0.1 Hz, as on the log axis.
                 Labels = GenericLabels(
-                    (int)StartFrequency, (int)StopFrequency,
+                    StartFrequency == FreqStart.f001 ? 0.01m : StartFrequency == FreqStart.f01 ? 0.1m : (int)StartFrequency, (int)StopFrequency,
                     new decimal[] { 1, 2, 5, 10, 20, 50, 
                             100, 200, 500,
                             1000, 2000, 5000,
@@ -1032,7 +1034,7 @@ namespace SOLRIZO.UI
             ret.Labels.Add(new AxisLabel() { Text = "F (Hz)", X = Width - 9, Y = Height + 11, Width = 100 });
             ret.Labels.Add(new AxisLabel() { Text = "Magnitude (dB)", X = OffsetX - 27, Y = OffsetY - 15, Width = 100 });
 
-            if (ChartSecondaryMode == ChartRenderMode.Frequency)
+            if (ChartSecondaryMode == ChartRenderMode.Phase)
                 ret.Labels.Add(new AxisLabel() { Text = "Phase (deg)", X = Width - 25, Y = OffsetY - 15, Width = 100 });
 
             if (ChartSecondaryMode == ChartRenderMode.Impedance)
@@ -2622,7 +2624,7 @@ namespace SOLRIZO.UI
                 Data = streamGeometry,
                 StrokeThickness = 1,
                 SnapsToDevicePixels = true,
-                Stroke = Layer.MagnitudeColor,
+                Stroke = YAxis.AxisCategory == AxisKind.Phase ? Layer.PhaseColor : Layer.MagnitudeColor,
             };
 
             if (path.Stroke.CanFreeze)
@@ -2630,7 +2632,7 @@ namespace SOLRIZO.UI
             // The name ties the path to its layer so Grapher can find and remove it. Path names
             // must follow WPF name rules, so a layer name with spaces or other punctuation makes
             // this throw.
-            path.Name = "Graph_" + Layer.Name + "_" + this.GraphType.ToString();
+            path.Name = "Graph_" + Layer.Name + "_" + Layer.GraphType.ToString();
             GraphLayer.Children.Add(path);
         }
 
@@ -2667,16 +2669,17 @@ namespace SOLRIZO.UI
             if (!Redraw)     // Remove changed..
             {
                 // Indices are collected from the highest down, so RemoveAt in the same order does
-                // not shift later ones. Paths are matched by name prefix.
+                // not shift later ones. Paths are matched by the layer name before the type suffix.
                 for (int i = GraphLayer.Children.Count - 1; i >= 0; i += -1)
                 {
                     var x = ((System.Windows.Shapes.Path)GraphLayer.Children[i]);
                     foreach (var lyr in this.Layers)
                     {
                         if (!lyr.HasChanges) continue;
-                        if (x.Name.StartsWith("Graph_" + lyr.Name))
+                        if (x.Name.Remove(x.Name.LastIndexOf('_')) == "Graph_" + lyr.Name)
                         {
                             rem.Add(i);
+                            break;
                         }
                     }
                 }
@@ -2685,6 +2688,14 @@ namespace SOLRIZO.UI
                     this.GraphLayer.Children.RemoveAt(x);
                 }
             }
+
+            // Changed layers are drawn on their own axes, and on the phase axis when there is one.
+            foreach (sGraphLayer layer in this.Layers.Where(a => a.HasChanges && Axis.X.ContainsKey(a.XAxisKind)))
+            {
+                foreach (AxisType y in Axis.Y.Values.Where(a => a.AxisCategory == layer.YAxisKind || a.AxisCategory == AxisKind.Phase))
+                    DrawLayer(layer, Axis.X[layer.XAxisKind], y);
+            }
+            DrawLegend();
 
             // Change flags are cleared after the pass, so a layer is removed only once per update.
             foreach (sGraphLayer layer in this.Layers)
