@@ -276,12 +276,12 @@ namespace SOLRIZO.UI.DX11
             // 4 because of driver alignment. Dividing by 4 gives the row length in BGRA pixels.
             int numRows = dBox.RowPitch / 4;
             if (dBox.IsEmpty == false)
-                for (int i = 0; i < bmpH-2; i++)
+                for (int i = 0; i < bmpH; i++)
                 {
-// Each write copies RowPitch bytes starting at source row i (bmpW * 4 bytes per row), so row i
-// lands at offset i * RowPitch in the mapped texture. For example, with bmpW = 1000 the source row
-// starts at i * 4000.
-dataStream.Write(bitmap.pixelBuffer,i * bmpW * 4, numRows * 4);
+// Each write copies the bmpW * 4 bytes of source row i to offset i * RowPitch in the mapped
+// texture. For example, with bmpW = 1000 the source row starts at i * 4000.
+dataStream.Position = (long)i * numRows * 4;
+dataStream.Write(bitmap.pixelBuffer,i * bmpW * 4, bmpW * 4);
                 }
 
 
