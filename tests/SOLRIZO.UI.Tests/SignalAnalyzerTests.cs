@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SOLRIZO.FFT;
 using SOLRIZO.FFT.MKLWrapper;
-using SOLRIZO.UI;
 using Xunit;
 using static SOLRIZO.UI.SignalAnalyzer;
 
