@@ -1907,8 +1907,8 @@ namespace SOLRIZO.UI
             public bool Visible = true;
 
             /// <summary>
-            /// Set when the data is replaced. Grapher uses it to remove the old drawn path, then
-            /// clears it.
+            /// Set when the data is replaced. Grapher uses it to remove the old drawn path and draw
+            /// the new one, then clears it.
             /// </summary>
             public bool HasChanges;
 
@@ -2638,7 +2638,8 @@ namespace SOLRIZO.UI
 
         /// <summary>
         /// Redraw rebuilds the axes and clears every curve. Otherwise only the paths of changed
-        /// layers are removed. Hidden or zero-width controls are skipped entirely.
+        /// layers are removed. Changed layers are then drawn again, with the legend. Hidden or
+        /// zero-width controls are skipped entirely.
         /// </summary>
         public void Grapher(double Width, double Height, bool Redraw)
         {
