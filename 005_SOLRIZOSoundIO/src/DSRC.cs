@@ -321,7 +321,7 @@ namespace SOLRIZO.SoundIO
             // Crossing detection runs one input sample behind the read point.
             zeroPosition = samplePosition + Oversampling;
             Z0 = new CrossingDetector(Oversampling, buffer, zeroPosition, T_IN, T2);
-            var ZeroTimeFilter = new FIRFilter(Fs_IN * Oversampling, TargetFrequency * 0.8, TargetFrequency * 1.2, sinc.Length, FIRFilter.FIRType.Hamming, 4);
+            var ZeroTimeFilter = new FIRFilter(Fs_IN * Oversampling, TargetFrequency * 0.8, TargetFrequency * 1.2, sinc.Length, FIRFilter.FIRType.BandPass, 4);
             ZeroFIR = ZeroTimeFilter.FIR;
         }
 

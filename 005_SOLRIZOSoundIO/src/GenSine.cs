@@ -92,7 +92,7 @@ namespace SOLRIZO.SoundIO
 			{
 				// The noise source fills a buffer of the same length, which is indexed per sample
 				// below.
-				var pnNoise = PhaseNoise.Generate(samples, batch);
+				var pnNoise = PhaseNoise.Signal(samples, batch);
 
 				for (int t = 0; t < samples; t++)
 				{

@@ -170,6 +170,15 @@ namespace SOLRIZO.SoundIO
             return null;
         }
 
+        int sampleBatch;
+        /// <summary>
+        /// Per-sample form, as SignalMerge reads its sources: one sample of this node per call.
+        /// </summary>
+        public virtual double Signal()
+        {
+            return Signal(1, ++sampleBatch)[0];
+        }
+
         /// <summary>
         /// Leaves are computed once per batch number; repeat calls in the same batch return the
         /// cached buffer, which keeps a shared leaf consistent across every branch that reads it.

@@ -39,8 +39,8 @@ namespace SOLRIZO.SoundIO
             var sine0 = new GenSine(-6, Fs, f1, 0); // -6
             var sine1 = new GenSine(-6, Fs, f2, 0); // -6
 
-            //distort
-            var distort = new Distortion(n_source + sine0 + sine1,0.001,0.001,0.001,0.001,0.001);
+            //distort, H2 to H6 at -60 dB
+            var distort = new Distortion(n_source + sine0 + sine1,-60,-60,-60,-60,-60);
             // Both channels share the same distort node; within one batch it is computed once, so
             // left and right carry identical source noise and tones, differing only by their own
             // channel noise.

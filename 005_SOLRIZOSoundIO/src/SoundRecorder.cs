@@ -106,7 +106,7 @@ namespace SOLRIZO.SoundIO
                     this.SRC_CoherentSampling != B.SRC_CoherentSampling ||
                     this.SRC_PLL_Carrier != B.SRC_PLL_Carrier ||
                     this.SRC_PLL_Filter != B.SRC_PLL_Filter ||
-                    this.SRC_FineTune != B.SRC_FineTune ||
+                    this.SRC_FineTune != B.SRC_FineTune || this.LeftChannelSync != B.LeftChannelSync ||
                     this.SRC_SourceFs != B.SRC_SourceFs || this.SRC_TargetFs != B.SRC_TargetFs)
                     return EquityLevel.CleanBuffer;
 
@@ -123,7 +123,8 @@ namespace SOLRIZO.SoundIO
                     SRC_TargetFs = this.SRC_TargetFs,
                     SRC_SourceFs = this.SRC_SourceFs,
                     SRC_CoherentSampling = this.SRC_CoherentSampling,
-                    SRC_FineTune = this.SRC_FineTune
+                    SRC_FineTune = this.SRC_FineTune,
+                    LeftChannelSync = this.LeftChannelSync
                 };
             }
 
@@ -198,7 +199,7 @@ namespace SOLRIZO.SoundIO
         int B_Pos;
 
 
-        FIRFilter F2 = new FIRFilter(48000, 1100, 909.090909090909090909, 331, FIRFilter.FIRType.Lowpass, 4.0);
+        FIRFilter F2 = new FIRFilter(48000, 1100, 909.090909090909090909, 331, FIRFilter.FIRType.LowPass, 4.0);
         BiquadProcessor F3 = new BiquadProcessor(new BaseDigiFilter[] {
             new DigiBiquadFilters.BandPassFunction(new FilterParam { dB = 0, F = 1000, Q = 23.7 }, 48000),
             new DigiBiquadFilters.BandPassFunction(new FilterParam { dB = 0, F = 1000, Q = 23.7 }, 48000),
@@ -248,7 +249,11 @@ namespace SOLRIZO.SoundIO
         public virtual string SetDevice()
         {
             if (Device != null)
+            {
+                // Removed first, so SetDevice running again (after loading) hooks the list once.
+                (Device as ChangesNotifier).PropertyChanged -= Device_PropertyChanged;
                 (Device as ChangesNotifier).PropertyChanged += new PropertyChangedEventHandler(Device_PropertyChanged);
+            }
             return "";
         }
 
@@ -327,8 +332,8 @@ namespace SOLRIZO.SoundIO
 
         /// <summary>
         /// Converts interleaved capture bytes to doubles near ±1 and hands each frame to SetData.
-        /// The n*2+ch indexing assumes two channels per frame. SetData is called on the second
-        /// channel, paired with the stored first one.
+        /// A frame holds one sample per channel; SetData is called on the second channel, paired
+        /// with the stored first one, and further channels (loopback of a surround mix) are skipped.
         /// </summary>
         internal void Zz_DataAvailable(object sender, WaveInEventArgs e)
         {
@@ -344,10 +349,10 @@ namespace SOLRIZO.SoundIO
                     for (int ch = 0; ch < channels; ch++)
                     {
                         // 16-bit full scale is 32767, so -32768 maps to about -1.00003.
-                        var res = (wb.ShortBuffer[n * 2 + ch] / shortVal);
+                        var res = (wb.ShortBuffer[n * channels + ch] / shortVal);
                         if (ch == 0)
                             ch1 = res;
-                        else
+                        else if (ch == 1)
                             SetData(ch1, res);
                     }
                 }
@@ -361,10 +366,10 @@ namespace SOLRIZO.SoundIO
                 {
                     for (int ch = 0; ch < channels; ch++)
                     {
-                        double res = (wb.FloatBuffer[n * 2 + ch]);
+                        double res = (wb.FloatBuffer[n * channels + ch]);
                         if (ch == 0)
                             ch1 = res;
-                        else
+                        else if (ch == 1)
                             SetData(ch1, res);
                     }
                 }
@@ -375,21 +380,21 @@ namespace SOLRIZO.SoundIO
 
             if (bitDepth == 24)
             {
-                // Bytes per sample with two channels per frame. 6-byte frames give 3, and 8-byte
-                // frames give 4, of which the low three bytes are read.
-                int pad = blockSize / 2;
+                // Bytes per sample. Stereo 6-byte frames give 3, and 8-byte frames give 4, of
+                // which the low three bytes are read.
+                int pad = blockSize / channels;
                 for (int n = 0; n < bufferLen; n++)
                 {
                     for (int ch = 0; ch < channels; ch++)
                     {
-                        int idx = (n * 2 + ch) * pad;
+                        int idx = (n * channels + ch) * pad;
                         // The three bytes are placed in the top of an int, so the 24-bit sign
                         // lands on bit 31 and dividing by int.MaxValue scales to about ±1.
                         // Example: bytes 00 00 80 give int.MinValue, about -1.0.
                         double res = ((e.Buffer[idx + 2] << 24 | e.Buffer[idx + 1] << 16 | e.Buffer[idx] << 8)) / 2147483647.0;
                         if (ch == 0)
                             ch1 = res;
-                        else
+                        else if (ch == 1)
                             SetData(ch1, res);
 
                     }
@@ -399,16 +404,16 @@ namespace SOLRIZO.SoundIO
             }
             if (bitDepth == 32 && format != WaveFormatEncoding.IeeeFloat)
             {
-                int pad = blockSize / 2;
+                int pad = blockSize / channels;
                 var wb = new WaveBuffer(e.Buffer);
                 for (int n = 0; n < bufferLen; n++)
                 {
                     for (int ch = 0; ch < channels; ch++)
                     {
-                        double res = (wb.IntBuffer[n * 2 + ch] / intVal);
+                        double res = (wb.IntBuffer[n * channels + ch] / intVal);
                         if (ch == 0)
                             ch1 = res;
-                        else
+                        else if (ch == 1)
                             SetData(ch1, res);
                     }
                 }
@@ -459,7 +464,7 @@ namespace SOLRIZO.SoundIO
             };
         }
         public enum FilterType { None, FastMean = 2 }
-        public enum TriggerSource { Average = 1, LastMatch = 2 };
+        public enum TriggerSource { Average = 1, LastMatch = 2, Both = 3 };
         /// <summary>
         /// Adds at least slideLength fresh samples and keeps the newest fftLength. The returned
         /// queues are the live window, so they change on the next call.
@@ -664,12 +669,12 @@ namespace SOLRIZO.SoundIO
 
                 }
                 if (this.SRC_CH1 == null || cleanFilters == SRCSettings.EquityLevel.CleanBuffer)
-                    this.SRC_CH1 = new DSRC(Fs: Fs, Fs_Target: Target, DownSampleRatio: dfit, filterSourceHighEnabled: false,
-                    interpolation_mode: DSRC.ResampleInterpolationMode.Quadratic,
-                    PLL: this.SRC_Settings.SRC_PLL,
-                    TargetFrequency: filter,
-                    DoFilter: this.SRC_Settings.SRC_PLL_Filter,
-                    FineTune : this.SRC_Settings.SRC_FineTune);
+                    this.SRC_CH1 = new DSRC(fs_in: Fs, fs_out: Target, oversampling: dfit, bypass: false,
+                    interpolationMode: DSRC.ResampleInterpolationMode.Quadratic,
+                    DoPLL: this.SRC_Settings.SRC_PLL,
+                    targetFrequency: filter,
+                    doFilter: this.SRC_Settings.SRC_PLL_Filter,
+                    fineTune : this.SRC_Settings.SRC_FineTune);
 
 
 
@@ -910,16 +915,14 @@ namespace SOLRIZO.SoundIO
                 prevFFTLength = fftLength;
                 TriggerSignal = this.slidingBuffer.Skip(fftLength / 2 - TLENGTH / 2).Take(TLENGTH).ToArray();
                 AvgSignal = new double[fftLength];
-                if (this.slidingBuffer.Count > 0)
-                    AvgSignal2 = new double[fftLength];
+                AvgSignal2 = new double[this.slidingBuffer2.Count > 0 ? fftLength : 0];
                 AVGCount = 0;
             }
             if (prevMaxAVG != filterDepth || AvgSignal == null)
             {
                 prevMaxAVG = filterDepth;
                 AvgSignal = new double[fftLength];
-                if (this.slidingBuffer.Count > 0)
-                    AvgSignal2 = new double[fftLength];
+                AvgSignal2 = new double[this.slidingBuffer2.Count > 0 ? fftLength : 0];
                 AVGCount = 0;
             }
 
@@ -980,10 +983,10 @@ namespace SOLRIZO.SoundIO
             // until AVGCount + 1 is no more than filterDepth - 0.5. Example with filterDepth 4:
             // the count climbs 1, 2, 3. After that each call scales the sum by 2/3 and adds the
             // new block, and the count stays 3. A steady input x therefore gives a sum of 3x and a
-            // mean of x.
+            // mean of x. A filterDepth below 2 counts as 2, the current block alone.
             if(filterType == FilterType.FastMean)
             {
-                double _minAvg = this.MaxAvg - 0.5;
+                double _minAvg = Math.Max(this.MaxAvg, 2) - 0.5;
                 while (this.AVGCount + 1 > _minAvg)
                 {
                     int j = 0;

@@ -277,13 +277,13 @@ namespace SOLRIZO.SoundIO
             }
 
             // Only drivers whose display name contains "ASIO" check channels. For these drivers
-            // the first channel item is always chosen, replacing any earlier channel selection.
+            // a missing channel pair falls back to the first one, as rate and depth do.
             bool hasChannels = Driver.Value.Name.Contains("ASIO");
             if (hasChannels)
             {
                 if (Channels != null)
                 {
-                    if (Channels.Items.Count > 0)
+                    if (Channels.Value == null && Channels.Items.Count > 0)
                         Channels.Value = Channels.Items[0];
                 }
             }

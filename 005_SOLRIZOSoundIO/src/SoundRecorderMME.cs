@@ -17,13 +17,13 @@ namespace SOLRIZO.SoundIO
     {
 
         Caps Capabilities = new Caps();
-        WaveIn device;
+        WaveInEvent device;
 
         public class Caps : CapabilitiesChecker
         {
             public override void Init(string deviceID)
             {
-                Device = WaveIn.GetCapabilities(Int32.Parse(deviceID));
+                Device = WaveInEvent.GetCapabilities(Int32.Parse(deviceID));
             }
 
             /// <summary>
@@ -42,11 +42,11 @@ namespace SOLRIZO.SoundIO
             List<ListItem> devices = new List<ListItem>();
             // A device whose capabilities cannot be read is left out, so listed IDs can skip
             // numbers.
-            for (int n = 0; n < WaveIn.DeviceCount; n++)
+            for (int n = 0; n < WaveInEvent.DeviceCount; n++)
             {
                 try
                 {
-                    devices.Add(new ListItem() { Name = WaveIn.GetCapabilities(n).ProductName, ID = n.ToString() });
+                    devices.Add(new ListItem() { Name = WaveInEvent.GetCapabilities(n).ProductName, ID = n.ToString() });
                 }
                 catch(Exception)
                 {
@@ -93,7 +93,7 @@ namespace SOLRIZO.SoundIO
 
             // The message tells the user that the listed rates and depths were not checked against
             // the device.
-            return "Can't determine supported sample rates, choose yourself:" + base.SetDevice();
+            return "Can't determine supported sample rates, choose yourself:" + base.SetSampling();
         }
 
         public override void Start()
@@ -101,7 +101,7 @@ namespace SOLRIZO.SoundIO
 
             base.Start();
 
-            device = new WaveIn() { DeviceNumber = int.Parse(Device.Value.ID) };
+            device = new WaveInEvent() { DeviceNumber = int.Parse(Device.Value.ID) };
 
             
 
