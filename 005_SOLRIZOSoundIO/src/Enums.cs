@@ -4,7 +4,7 @@ namespace SOLRIZO.SoundIO
 {
     /// <summary>
     /// DualChannel is set apart at 50, outside the run of single-result modes that count up from
-    /// zero. StereoPreserved and Combined are other names of DualChannel.
+    /// zero.
     /// </summary>
     public enum WaveMath
     {
@@ -25,11 +25,7 @@ namespace SOLRIZO.SoundIO
         [Display("RLRL")]
         Interleave_RL,
         [Display("2CH")]
-        DualChannel = 50,
-        [Display("2CH")]
-        StereoPreserved = DualChannel,
-        [Display("2CH")]
-        Combined = DualChannel
+        DualChannel = 50
     }
     /// <summary>
     /// The values are sample rates in hertz and are written as the list IDs, so they are parsed

@@ -102,7 +102,7 @@ namespace SA01.FFTAnalyzer
             set { SetField(ref _Math_Merge_Span, value); }
         }
 
-        public EnumList<WaveMath> WaveMathOperation { get; set; } = new EnumList<WaveMath>(WaveMath.StereoPreserved, true);
+        public EnumList<WaveMath> WaveMathOperation { get; set; } = new EnumList<WaveMath>(WaveMath.DualChannel, true);
         public EnumList<FFTResult.MathOperations> SpectraMathOperation { get; set; } = new EnumList<FFTResult.MathOperations>(FFTResult.MathOperations.None, true);
 
         public EnumList<ChannelCombinedMath> channelCombinedMath { get; set; } = new EnumList<ChannelCombinedMath>(ChannelCombinedMath.L, true);
@@ -147,7 +147,7 @@ namespace SA01.FFTAnalyzer
 
         /// <summary>
         /// Values below 100 cast straight to WaveMath, with spectrum math off. Values of 100 and
-        /// above force Combined wave and cast to MathOperations, so both enums must share numbering
+        /// above force dual-channel wave and cast to MathOperations, so both enums must share numbering
         /// with ChannelCombinedMath.
         /// </summary>
         public void SetChannelMath()
@@ -159,7 +159,7 @@ namespace SA01.FFTAnalyzer
             }
             else
             {
-                WaveMathOperation.Value = WaveMath.Combined;
+                WaveMathOperation.Value = WaveMath.DualChannel;
                 SpectraMathOperation.Value = (FFTResult.MathOperations)channelCombinedMath.IntValue;
             }
         }
