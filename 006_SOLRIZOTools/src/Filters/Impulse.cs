@@ -1,5 +1,4 @@
 using MathNet.Numerics.LinearAlgebra;
-using MathNet.Numerics.Providers.Common.Mkl;
 using MathNet.Numerics.Providers.LinearAlgebra;
 using System;
 using System.Collections.Generic;
@@ -224,8 +223,6 @@ namespace SOLRIZO.Tools.Filters
 
         public Impulse DeConvolve2(Impulse imp)
         {
-            MathNet.Numerics.Providers.LinearAlgebra.LinearAlgebraControl.HintPath = @"C:\Program Files (x86)\IntelSWTools\compilers_and_libraries_2018\windows\redist\intel64_win\mkl\";
-            MathNet.Numerics.Providers.LinearAlgebra.LinearAlgebraControl.UseNativeMKL(MklConsistency.Auto, MklPrecision.Double, MklAccuracy.High);
             double[] firstArray = this.impulse;
             int arraySize = firstArray.Length;
             // Builds a (2N-1) x N convolution matrix from this response, with the first N rows
@@ -267,8 +264,6 @@ namespace SOLRIZO.Tools.Filters
 
         public Impulse Inverse()
         {
-            MathNet.Numerics.Providers.LinearAlgebra.LinearAlgebraControl.HintPath = @"C:\Program Files (x86)\IntelSWTools\compilers_and_libraries_2018\windows\redist\intel64_win\mkl\";
-            MathNet.Numerics.Providers.LinearAlgebra.LinearAlgebraControl.UseNativeMKL(MklConsistency.Auto, MklPrecision.Double, MklAccuracy.High);
             double[] firstArray = this.impulse;
             int arraySize = firstArray.Length;
             MathNet.Numerics.LinearAlgebra.Double.DenseMatrix matrix =
