@@ -46,12 +46,12 @@ namespace SOLRIZO.Tools
 
             double[] h = new double[xco.Length];
 
-            // For an even length, DC and Nyquist keep weight 1 and bins 1..n/2-1 get 2; every bin
-            // above that is zeroed.
-            if ((xco.Length | 1) == 1)
+            // For an even length, DC and Nyquist keep weight 1 and bins 1..n/2-1 get 2; for an odd
+            // length DC keeps 1 and bins 1..(n-1)/2 get 2. Every bin above that is zeroed.
+            if ((xco.Length & 1) == 1)
             {
                 h[0] = 1;
-                for (int i = 1; i < xr.Length / 2; i++)
+                for (int i = 1; i <= xr.Length / 2; i++)
                     h[i] = 2;
             }
             else
@@ -99,8 +99,8 @@ namespace SOLRIZO.Tools
         }
 
         /// <summary>
-        /// Builds a minimum-phase estimate from magnitude alone: the phase of the Hilbert transform
-        /// of ln|H|.
+        /// Builds a minimum-phase estimate from magnitude alone: minus the Hilbert transform of
+        /// ln|H|, the imaginary part of its analytic signal.
         /// </summary>
         public static FrequencyResponse HilbertPhase(FrequencyResponse fr)
         {
@@ -134,7 +134,7 @@ namespace SOLRIZO.Tools
 
             for (int i = 0; i < baseSeq.Length; i++)
             {
-                NEP[i] = 180 * HTResult[i].Phase / Math.PI;
+                NEP[i] = -180 * HTResult[i].Imaginary / Math.PI;
             }
 
             NEP = PhaseWrap(NEP);
@@ -414,7 +414,8 @@ namespace SOLRIZO.Tools
 
         /// <summary>
         /// Reads frequency, dB magnitude and phase from columns 0..2 of a text file; only lines
-        /// that start with a digit are read. A line with more than four fields throws.
+        /// that start with a digit are read. Fields after the fourth are ignored, and the Has flags
+        /// mark only the columns the first data line holds.
         /// </summary>
         public static FrequencyResponse Import(string f)
         {
@@ -466,7 +467,7 @@ namespace SOLRIZO.Tools
                         }
 
                         var vals = (line).Split(Separator);
-                        for (int i = 0; i < vals.Length; i++)
+                        for (int i = 0; i < vals.Length && i < Values.Count; i++)
                         {
                             double val;
                             // A field that fails to parse is stored as 0 and still counted.
@@ -480,7 +481,7 @@ namespace SOLRIZO.Tools
                 }
             }
 
-            for (int i = 0; i < Min.Count; i++)
+            for (int i = 0; i < Cols; i++)
             {
                 if (i == 0)
                 {

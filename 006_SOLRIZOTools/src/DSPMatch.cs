@@ -444,6 +444,7 @@ namespace SOLRIZO.Tools
                                 Rank = r,
                                 FilterType = funcType,
                                 Biquad = tb,
+                                Fs = fs,
                                 dB = dB,
                                 Q = q,
                                 F = f
@@ -464,6 +465,7 @@ namespace SOLRIZO.Tools
             public double Q;
             public double dB;
             public FilterBiquadFast Biquad;
+            public double Fs;
 
             public FilterBiquad BiquadSlow
             {
@@ -485,9 +487,7 @@ namespace SOLRIZO.Tools
             {
                 get
                 {
-                    // The rate is fixed at 96 kHz here, regardless of the Fs the match was
-                    // searched with.
-                    return new GenericBiquadFunction(BiquadSlow, 96000L);
+                    return new GenericBiquadFunction(BiquadSlow, (long)Fs);
                 }
             }
         }
@@ -842,6 +842,7 @@ namespace SOLRIZO.Tools
                                 Rank = r,
                                 FilterType = funcType,
                                 Biquad = tb,
+                                Fs = fs,
                                 dB = dB,
                                 Q = q,
                                 F = f

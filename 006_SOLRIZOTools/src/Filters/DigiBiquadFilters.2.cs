@@ -293,8 +293,8 @@ namespace SOLRIZO.Tools.Filters
             }
 
             /// <summary>
-            /// Fs and the coefficients are copied as given. Set is not called, so Parameters is not
-            /// filled in.
+            /// Fs and the coefficients are copied as given, then Set normalizes them by a0 and
+            /// prepares them for ProcessSample; Parameters stays empty.
             /// </summary>
             public GenericBiquadFunction(FilterBiquad biquad, long fs)
             {
@@ -305,6 +305,7 @@ namespace SOLRIZO.Tools.Filters
                 Biquad.a0 = biquad.a0;
                 Biquad.a1 = biquad.a1;
                 Biquad.a2 = biquad.a2;
+                Set(Parameters, fs);
             }
         }
 
@@ -350,9 +351,9 @@ namespace SOLRIZO.Tools.Filters
 				var a0 = 1 + alpha;
 
 				// Every term is divided by a0 = 1 + alpha, so the returned a0 is 1.
-				ret.b0 = (1 - c) / 2 / a0;
-				ret.b1 = (1 - c) / a0;
-				ret.b2 = (1 - c) / 2 / a0;
+				ret.b0 = alpha / a0;
+				ret.b1 = 0;
+				ret.b2 = -alpha / a0;
 				ret.a0 = 1;
 				ret.a1 = -2 * c / a0;
 				ret.a2 = (1 - alpha) / a0;
@@ -394,9 +395,9 @@ namespace SOLRIZO.Tools.Filters
 
 				var a0 = 1 + alpha;
 
-				ret.b0 = (1 - c) / 2 / a0;
-				ret.b1 = (1 - c) / a0;
-				ret.b2 = (1 - c) / 2 / a0;
+				ret.b0 = Math.Sin(w0) / 2 / a0;
+				ret.b1 = 0;
+				ret.b2 = -Math.Sin(w0) / 2 / a0;
 				ret.a0 = 1;
 				ret.a1 = -2 * c / a0;
 				ret.a2 = (1 - alpha) / a0;

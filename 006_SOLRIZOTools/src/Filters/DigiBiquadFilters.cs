@@ -206,19 +206,19 @@ namespace SOLRIZO.Tools.Filters
             Impulse I = new Impulse();
 
             // Unit impulse at index 10, so the n-1 and n-2 reads stay in range when the loop
-            // starts.
+            // starts; the array then holds the outputs.
             decimal[] impulse = Enumerable.Repeat(0.0m, 100).ToArray(); impulse[10] = 1;
 
             decimal x0 = 0, x1 = 0, x2 = 0;
 
             for (int n = 10; n < 100; n++)
             {
-                x0 = impulse[n];
-                x1 = impulse[n - 1];
-                x2 = impulse[n - 2];
-                // The recurrence divides by the feedback terms rather than subtracting them, so it
-                // is not the same as ProcessSample; it relies on a0 having been normalized to 1.
-                impulse[n] = (Biquad.b0 * x0 + Biquad.b1 * x1 + Biquad.b2 * x2) / (1 + Biquad.a1 * x1 + Biquad.a2 * x2);
+                // The inputs are the unit impulse delayed by 0, 1 and 2 samples; the feedback
+                // reads the earlier outputs, as in ProcessSample, with a0 normalized to 1.
+                x0 = n == 10 ? 1 : 0;
+                x1 = n == 11 ? 1 : 0;
+                x2 = n == 12 ? 1 : 0;
+                impulse[n] = Biquad.b0 * x0 + Biquad.b1 * x1 + Biquad.b2 * x2 - Biquad.a1 * impulse[n - 1] - Biquad.a2 * impulse[n - 2];
             }
             I.impulse = impulse.Select(a => (double)a).ToArray();
             I.origin = 10;

@@ -29,9 +29,8 @@ namespace SOLRIZO.Tools.Filters
             List<Complex> responses = new List<Complex>();
             while (reader.IsStartElement("Complex"))
             {
-                // double.Parse uses the current culture, while WriteValue writes invariant text,
-                // so a culture with a comma decimal separator can misread or reject saved values.
-                Complex cmplx = new Complex(double.Parse(reader.GetAttribute("Real")), double.Parse(reader.GetAttribute("Imaginary")));
+                // Parsed invariant, as WriteValue writes it, whatever the current culture.
+                Complex cmplx = new Complex(double.Parse(reader.GetAttribute("Real"), System.Globalization.CultureInfo.InvariantCulture), double.Parse(reader.GetAttribute("Imaginary"), System.Globalization.CultureInfo.InvariantCulture));
                 responses.Add(cmplx);
                 // Skip moves past the current "Complex" element so the loop sees the next sibling;
                 // without it the loop would reread the same element forever.
@@ -81,18 +80,18 @@ namespace SOLRIZO.Tools.Filters
                     phase[i] = System.Math.Atan2(Response[i].Imaginary, Response[i].Real) * 180 / System.Math.PI;
                 }
                 double dphase = 0;
-                // Three passes are made so that jumps created by the offset added in an earlier
-                // pass are caught again.
+                // The first pass unwraps every jump; the later passes find none left.
                 for (int j = 0; j <= 2; j++)
                 {
-                    // The offset is reset only once per pass, not per point, so after a jump every
-                    // later point keeps the same 360 degree shift until another jump replaces it.
+                    // The offset accumulates over the pass: each wrap adds another 360 degrees to
+                    // every later point.
                     dphase = 0;
                     for (int n = 1; n < phase.Length; n++)
                     {
-                        // A step over 300 degrees between neighbours is taken as a wrap. Example:
-                        // 170 then -175 differ by 345, so 360 is added and -175 becomes 185.
-                        if (System.Math.Abs(phase[n - 1] - phase[n]) > 300) { dphase = 360 * System.Math.Sign(phase[n - 1] - phase[n]); }
+                        // A step over 300 degrees between the unwrapped neighbour and this point
+                        // with the offset so far is taken as a wrap. Example: 170 then -175 differ
+                        // by 345, so 360 is added and -175 becomes 185.
+                        if (System.Math.Abs(phase[n - 1] - phase[n] - dphase) > 300) { dphase += 360 * System.Math.Sign(phase[n - 1] - phase[n] - dphase); }
                         phase[n] = phase[n] + dphase;
                     }
                 }

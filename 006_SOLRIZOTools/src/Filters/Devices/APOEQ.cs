@@ -145,6 +145,12 @@ namespace SOLRIZO.Tools.Filters.Devices
                 FIR = true
             };
 
+            /// <summary>
+            /// Filters handed in by the device layer are held as APOFilter, so Save can write each
+            /// one.
+            /// </summary>
+            public override List<DSPFilter> Filters { get { return base.Filters; } set { base.Filters = value.Select(a => a as APOFilter ?? new APOFilter { Class = a.Class, Name = a.Name, F = a.F, dB = a.dB, Q = a.Q, Bypass = a.Bypass, Biquads = a.Biquads }).ToList<DSPFilter>(); } }
+
             public string Save()
             {
                 StringBuilder s = new StringBuilder();
@@ -172,9 +178,9 @@ namespace SOLRIZO.Tools.Filters.Devices
                 s.AppendLine(string.Format("#FIL {0} F={1:F3}, Q={2:F3}, dB={3:F3}", Name, F, Q, dB));
                 foreach (var b in Biquads)
                 {
-                    // The default "F" format keeps two decimals, so coefficients are rounded in
-                    // the exported text.
-                    s.AppendLine(string.Format("Filter: ON IIR Order 2 Coefficients {0:F} {1:F} {2:F} {3:F} {4:F} {5:F}", b.b0, b.b1, b.b2, b.a0, b.a1, b.a2));
+                    // Coefficients are written with every digit they hold; rounding them would
+                    // move the filter's poles and zeros.
+                    s.AppendLine(string.Format("Filter: ON IIR Order 2 Coefficients {0} {1} {2} {3} {4} {5}", b.b0, b.b1, b.b2, b.a0, b.a1, b.a2));
                 }
                 return s.ToString();
             }

@@ -144,10 +144,22 @@ namespace SOLRIZO.Tools.Filters.Devices
             public override double F { get { return double.Parse(freq); } set { freq = string.Format("{0:F}", value); } }
             public override double Q { get { return double.Parse(q); } set { q = string.Format("{0:F}", value); } }
             public override double dB { get { return double.Parse(boost); } set { boost = string.Format("{0:F}", value); } }
-            public override List<DSPBiquad> Biquads { get { return biquads.Select(a => (DSPBiquad)a).ToList(); } set { biquads = value.Select(a => (MiniBiquad)a).ToList(); } }
+            public override List<DSPBiquad> Biquads { get { return biquads.Select(a => (DSPBiquad)a).ToList(); } set { biquads = value.Select(a => new MiniBiquad { a1 = a.a1, a2 = a.a2, b0 = a.b0, b1 = a.b1, b2 = a.b2 }).ToList(); } }
             public override bool Bypass { get { return bypass == "1"; } set { bypass = value ? "1" : "0"; } }
             public string dec { get { return UnparseDec(); } set { Parse(value); } }
             public string hex { get { return UnparseHex(); } set { } }
+
+            /// <summary>
+            /// Copies a filter's settings and coefficients into this file entry, which Save writes.
+            /// </summary>
+            public void Set(DSPFilter f)
+            {
+                F = f.F;
+                Q = f.Q;
+                dB = f.dB;
+                Bypass = f.Bypass;
+                Biquads = f.Biquads;
+            }
 
             /// <summary>
             /// Fields are taken five at a time in file order a1, a2, b0, b1, b2; a field count that
@@ -269,8 +281,8 @@ namespace SOLRIZO.Tools.Filters.Devices
             }
 
             /// <summary>
-            /// PEQ entries are replaced in order by position, so the incoming list must hold no
-            /// more peaking filters than PEQ already has.
+            /// The filters are copied into the file's own entries, PEQ ones in order by position,
+            /// so the incoming list must hold no more peaking filters than PEQ already has.
             /// </summary>
             public void SetFilters(List<DSPFilter> filters)
             {
@@ -278,12 +290,12 @@ namespace SOLRIZO.Tools.Filters.Devices
                 foreach (var i in filters)
                 {
                     if (i.Class == FilterClass.HighPass)
-                        HighPass = (MiniFilter)i;
+                        HighPass.Set(i);
                     else if (i.Class == FilterClass.LowPass)
-                        LowPass = (MiniFilter)i;
+                        LowPass.Set(i);
                     else
                     {
-                        PEQ[p] = (MiniFilter)i;
+                        PEQ[p].Set(i);
                         p++;
                     }
                 }
@@ -299,7 +311,7 @@ namespace SOLRIZO.Tools.Filters.Devices
             public List<MiniFilter> Filters;
             public XElement xml;
 
-            public string Name
+            public override string Name
             {
                 get
                 {
