@@ -14,7 +14,8 @@ namespace SOLRIZO.UI.Tests
     {
         static AnalyzerEngineTests()
         {
-            // The engine records to the user's documents folder: keep it in a temporary one.
+            // The engine records to the user's documents folder: a home that does not exist makes
+            // that path relative, so the recording lands in the test's own folder.
             Environment.SetEnvironmentVariable("HOME", Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
         }
 
@@ -43,20 +44,166 @@ namespace SOLRIZO.UI.Tests
             throw new TimeoutException("no frame");
         }
 
+        static FFTAnalyzerBase Start(FFTAnalyzerModel model)
+        {
+            var engine = new FFTAnalyzerBase(model);
+            Assert.Null(engine.StartRecorder());
+            Assert.True(engine.StartFFT());
+            engine.InitThreads();
+            return engine;
+        }
+
+        static double Db(PerformanceData data, PerformanceData.PerformanceItemType type) => data.Items.First(i => i.ItemType == type).Value;
+
         [Fact]
-        public void Explore()
+        public void Measurement_OnDummyThd_ShowsCarrierHarmonicsAndStatistics()
         {
             var m = DummyModel("THD");
             m.Analyzer.Settings.AnalyzerMode.Value = SignalAnalyzerMode.THD;
-            var e = new FFTAnalyzerBase(m);
-            Assert.Null(e.StartRecorder());
-            Assert.True(e.StartFFT());
-            e.InitThreads();
-            var v = NextFrame(e, s => s.Harmonics.ContainsKey("C1"));
-            v = NextFrame(e);
-            foreach (var h in v.Harmonics) Console.WriteLine($"{h.Key} {h.Value.CenterF} {h.Value.Data.MaxDB} {h.Value.Data.NoiseFloorMaxDB}");
-            foreach (var i in m.Performance.SortedItems) Console.WriteLine($"{i.DispDescription} {i.DispValue}");
-            e.Dispose();
+            var engine = Start(m);
+            var v = NextFrame(engine, s => s.Harmonics.ContainsKey("C1"));
+            engine.Dispose();
+
+            Assert.InRange(v.Harmonics["C1"].CenterF, 997, 1003);
+            Assert.Equal(-6.02, v.Harmonics["C1"].Data.MaxDB, 0);
+            Assert.InRange(v.Harmonics["H2"].Data.MaxDB, -110, -100);
+            Assert.InRange(v.Harmonics["H9"].Data.MaxDB, -200, -140);
+            Assert.Equal(48000, m.ResamplerInfo.SRCSettings.SRC_SourceFs);
+
+            var p = m.Performance;
+            Assert.Equal(-6.02, Db(p, PerformanceData.PerformanceItemType.Level), 1);
+            Assert.Equal(0.5, Db(p, PerformanceData.PerformanceItemType.ADCLeft), 1);
+            Assert.Equal("16k/48k", p.Items.First(i => i.ItemType == PerformanceData.PerformanceItemType.FFT).DispValue);
+            Assert.Contains(p.SortedItems, i => i.DispDescription == "Level" && i.DispValue == "-6.0dB");
+        }
+
+        [Fact]
+        public void Restart_HandsTheRunningRecorderOnAndCloseStopsIt()
+        {
+            var m = DummyModel("THD");
+            var engine = Start(m);
+            NextFrame(engine);
+            engine.KillThreads();
+            Assert.Equal(FFTAnalyzerBase.ProcessingStates.Suspended, m.ProcessingState);
+            var shown = engine.Display.Current;
+            engine.RunOnceSync(2);
+            Assert.NotSame(shown, engine.Display.Current);
+
+            var recorder = engine.Recorder;
+            engine.Dispose();
+            Assert.True(recorder.IsRunning);
+
+            var next = new FFTAnalyzerBase(m) { Recorder = recorder };
+            Assert.True(next.StartFFT());
+            next.InitThreads();
+            NextFrame(next);
+            next.Dispose();
+            Assert.False(recorder.IsRunning);
+            Assert.False(m.IsAlive);
+        }
+
+        [Fact]
+        public void Averaging_OnWaveSpectraAndDisplay_KeepsTheLevel()
+        {
+            var m = DummyModel("THD");
+            m.Analyzer.Settings.AnalyzerMode.Value = SignalAnalyzerMode.THD;
+            m.AVGInfo.AVG_SyncTime.Value = AverageDepth.D005;
+            m.AVGInfo.AVG_SyncFFT.Value = AverageDepth.D005;
+            m.AVGInfo.AVG_ViewFFT.Value = AverageDepth.D005;
+            var engine = Start(m);
+            var v = NextFrame(engine, s => engine.Display.Data.Count >= 3 && s.Harmonics.ContainsKey("C1"));
+            engine.Dispose();
+
+            Assert.Equal(-6.02, v.Harmonics["C1"].Data.MaxDB, 0);
+            Assert.True(Db(m.Performance, PerformanceData.PerformanceItemType.AVG_Wave) > 0);
+            Assert.True(Db(m.Performance, PerformanceData.PerformanceItemType.AVG_Display) >= 3);
+        }
+
+        [Fact]
+        public void ChannelMath_OnWaveAndSpectra()
+        {
+            var m = DummyModel("THD");
+            m.Analyzer.Settings.AnalyzerMode.Value = SignalAnalyzerMode.THD;
+            m.MathInfo.channelCombinedMath.Value = ChannelCombinedMath.Diff;
+            var engine = Start(m);
+            NextFrame(engine);
+            var diff = NextFrame(engine);
+            engine.KillThreads();
+            Assert.False(diff.Harmonics.ContainsKey("C1"));
+            Assert.True(Db(m.Performance, PerformanceData.PerformanceItemType.Level) < -100);
+
+            m.MathInfo.channelCombinedMath.Value = ChannelCombinedMath.SpecAVG;
+            Assert.Equal(SOLRIZO.SoundIO.WaveMath.DualChannel, m.MathInfo.WaveMathOperation.Value);
+            engine.InitThreads();
+            var avg = NextFrame(engine, s => s.Harmonics.ContainsKey("C1"));
+            engine.Dispose();
+            Assert.NotNull(avg.Re);
+            Assert.Equal(-6.02, avg.Harmonics["C1"].Data.MaxDB, 0);
+        }
+
+        [Fact]
+        public void WebSocketClient_OnLoopback_ReceivesFrames()
+        {
+            var m = DummyModel("THD");
+            m.HasWWW = true;
+            var engine = Start(m);
+            string received = null;
+            using (var client = new WebSocketSharp.WebSocket("ws://localhost:80/FFT"))
+            {
+                client.OnMessage += (s, e) => received = received ?? e.Data;
+                client.Connect();
+                var clock = Stopwatch.StartNew();
+                while (received == null && clock.ElapsedMilliseconds < 15000) Thread.Sleep(20);
+            }
+            engine.Dispose();
+
+            var message = Newtonsoft.Json.JsonConvert.DeserializeObject<SA01.WebMessage<double[]>>(received);
+            Assert.Equal("ChartData", message.Category);
+            Assert.Equal(8192, message.Data.Length);
+        }
+
+        [Fact]
+        public void Model_RoundTripsThroughXmlAndSummarizes()
+        {
+            var m = DummyModel("THD");
+            m.Markers["M1"] = 1000;
+            m.ResamplerInfo.ResamplerMode.Value = ResamplerModeEnum.Decimate;
+            m.ResamplerInfo.DecimateMode.Value = DecimateModeEnum.x4;
+            m.MathInfo.channelCombinedMath.Value = ChannelCombinedMath.SpecMerge;
+            m.Analyzer.Settings.AnalyzerMode.Value = SignalAnalyzerMode.THD;
+            string file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xml");
+            SOLRIZO.UI.Tools.XMLIO.Save(file, m);
+            var loaded = SOLRIZO.UI.Tools.XMLIO.Load<FFTAnalyzerModel>(file);
+
+            Assert.Equal(1000, loaded.Markers["M1"]);
+            Assert.True(loaded.ResamplerInfo.SRCSettings.SRC_Enabled);
+            loaded.ResamplerInfo.SRCSettings.SRC_SourceFs = 192000;
+            loaded.ResamplerInfo.DecimateMode.Value = DecimateModeEnum.x2;
+            Assert.Equal(96000, loaded.ResamplerInfo.SRCSettings.SRC_TargetFs);
+            Assert.Equal(FFTResult.MathOperations.SpecMerge, loaded.MathInfo.SpectraMathOperation.Value);
+            Assert.Equal(6, loaded.MathInfo.DispSpectraMath.Count);
+
+            Assert.Equal("Fs:\t48kHz\r\nFFT:\t16K\r\nRBW:\t2.9297Hz\r\nWindow:\tKaiser 7.5\r\n", loaded.Sampling_Info);
+            Assert.StartsWith("THD\r\n", loaded.Analyzer.Display_Info);
+            Assert.Contains("Mkr BW: 100Hz", loaded.Analyzer.Display_Info);
+            Assert.Equal("Decimate /2", loaded.ResamplerInfo.Display_Info);
+            Assert.Equal("OFF", loaded.AVGInfo.Display_Info);
+            Assert.StartsWith("Merge Max\r\nCenter:", loaded.MathInfo.Measurement_Info);
+            loaded.MathInfo.channelCombinedMath.Value = ChannelCombinedMath.R;
+            Assert.Equal(SOLRIZO.SoundIO.WaveMath.Right, loaded.MathInfo.WaveMathOperation.Value);
+        }
+
+        [Fact]
+        public void PerformanceData_FormatsShowsAndDivides()
+        {
+            var p = new PerformanceData();
+            p.Update(PerformanceData.PerformanceItemType.LevelLeft, -0.5, 0);
+            p.Update(PerformanceData.PerformanceItemType.BUF_FFT, 50, 100);
+            p.Update(PerformanceData.PerformanceItemType.AVG_Display, 0, 0);
+
+            Assert.Equal(new[] { "-0.5dB", "25%" }, p.SortedItems.Select(i => i.DispValue));
+            p.Update(PerformanceData.PerformanceItemType.AVG_Display, 2, 5);
+            Assert.Equal("40%", p.SortedItems.Last().DispValue);
         }
     }
 }
