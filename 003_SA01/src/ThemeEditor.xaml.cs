@@ -2,8 +2,8 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
 using SOLRIZO.UI;
-using SOLRIZO.UI.AudioPlotter;
-using SOLRIZO.UI.AudioPlotterBitmap.BitmapOutput;
+using static SOLRIZO.UI.AudioPlotter;
+using static SOLRIZO.UI.AudioPlotterBitmap.BitmapOutput;
 using SOLRIZO.UI.Tools;
 
 namespace SA01 {

@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace SA01
+{
+    public class ClickSelectTextBox : TextBox
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SA01
+{
+    public class WindowChromeWindow : Window
+    {
+    }
+}
