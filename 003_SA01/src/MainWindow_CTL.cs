@@ -271,8 +271,11 @@ namespace SA01
                 }
                 else
                 {
-                    // No file to load gives fresh defaults with the current window layout.
+                    // No file to load gives fresh defaults with the current window layout. The
+                    // device in use carries over here too.
+                    SA_DeviceInfo devv = CurrentSettings?.Analyzer?.DeviceInfo;
                     CurrentSettings = new WindowModel();
+                    if (devv != null) { CurrentSettings.Analyzer.DeviceInfo = devv; }
                     CurrentSettings.WindowSettings = new WindowSettingsState(this);
                 }
 
@@ -292,6 +295,9 @@ namespace SA01
                 ap.AP.Redraw();
 
                 DataContext = CurrentSettings;
+                // The saved layout: maximized state and pinned widgets. The widgets are found in the
+                // visual tree, so before the window is loaded Window_Loaded applies it.
+                if (IsLoaded) { CurrentSettings.WindowSettings.SetState(this); }
                 if (fFTAnalyzerController != null)
                     fFTAnalyzerController.SwitchSettings(CurrentSettings.Analyzer);
             }));
@@ -436,6 +442,7 @@ namespace SA01
             try
             {
                 MicroWidget.NoClickCard = chartCard;
+                CurrentSettings.WindowSettings.SetState(this);
 
 
             }

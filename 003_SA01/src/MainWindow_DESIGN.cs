@@ -139,17 +139,17 @@ namespace SA01
             public SOLRIZO.UI.AudioPlotterBitmap.PhosphorSettings PhosphorSettings = new SOLRIZO.UI.AudioPlotterBitmap.PhosphorSettings();
 
             [XmlIgnore]
-            public double Intensity { get { return PhosphorSettings.Intensity; } set { PhosphorSettings.Intensity = value; } }
+            public double Intensity { get { return PhosphorSettings.Intensity; } set { PhosphorSettings.Intensity = value; OnPropertyChanged(nameof(Intensity)); } }
             /// <summary>
             /// Exposes Decay as an angle from 0 to π/2 (the slider range). The stored value is 1 −
             /// cos(angle). Example: π/3 → 0.5, and Acos(1 − 0.5) returns π/3.
             /// </summary>
             [XmlIgnore]
-            public double Decay { get { return System.Math.Acos(1 - PhosphorSettings.Decay); } set { PhosphorSettings.Decay = 1 - System.Math.Cos(value); } }
+            public double Decay { get { return System.Math.Acos(1 - PhosphorSettings.Decay); } set { PhosphorSettings.Decay = 1 - System.Math.Cos(value); OnPropertyChanged(nameof(Decay)); } }
             [XmlIgnore]
-            public bool Blur { get { return PhosphorSettings.Blur; } set { PhosphorSettings.Blur = value; } }
+            public bool Blur { get { return PhosphorSettings.Blur; } set { PhosphorSettings.Blur = value; OnPropertyChanged(nameof(Blur)); } }
             [XmlIgnore]
-            public bool Pseudo3D { get { return PhosphorSettings.Pseudo3D; } set { PhosphorSettings.Pseudo3D = value; } }
+            public bool Pseudo3D { get { return PhosphorSettings.Pseudo3D; } set { PhosphorSettings.Pseudo3D = value; OnPropertyChanged(nameof(Pseudo3D)); } }
             
             public Tools.EnumList<SOLRIZO.UI.AudioPlotterBitmap.PhosphorSettings.PhosphorMode> PhosphorMode { get; set; } = new Tools.EnumList<SOLRIZO.UI.AudioPlotterBitmap.PhosphorSettings.PhosphorMode>(SOLRIZO.UI.AudioPlotterBitmap.PhosphorSettings.PhosphorMode.PhosphorTexture, true);
             public ObservableCollection<SOLRIZO.UI.AudioPlotterBitmap.BitmapOutput.DrawPreset> DisplayCharts { get; set; } = new ObservableCollection<SOLRIZO.UI.AudioPlotterBitmap.BitmapOutput.DrawPreset>();
