@@ -79,8 +79,7 @@ namespace SA01 {
         }
 
         /// <summary>
-        /// Max is tested before Min. With the default Min = Max = 0, every SetValue(double) yields
-        /// 0.
+        /// Max is tested before Min. NumericInput hands its limits over when it opens the pad.
         /// </summary>
         public double LimitRange(double val) {
             if(val > Max) { return Max; }

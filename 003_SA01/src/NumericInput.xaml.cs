@@ -25,6 +25,9 @@ namespace SA01
         public NumericInput()
         {
             InitializeComponent();
+            // OK on the pad sets the value, then closes the pad.
+            numpad.OnChange += Numpad_OnChange;
+            numpad.OnChange += Numpad_OnChange_1;
         }
 
 
@@ -198,11 +201,10 @@ namespace SA01
             if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)) multiplier *= 0.0001M;
 
             // Left and Right move by MajorStep, while Up, Down and the buttons move by MinStep.
-            // All of them are clamped to the range.
+            // All of them are clamped to the range, and the key goes no further.
             if (e.Key == Key.Right) TenUp(multiplier);
-            if (e.Key == Key.Left) TenDown(multiplier);
-
-            if (e.Key == Key.Down) OneDown(multiplier);
+            else if (e.Key == Key.Left) TenDown(multiplier);
+            else if (e.Key == Key.Down) OneDown(multiplier);
             else if (e.Key == Key.Up) OneUp(multiplier);
             else handled = false;
 
@@ -231,9 +233,11 @@ namespace SA01
 
         private void Text_LostFocus(object sender, RoutedEventArgs e)
         {
-            // Clearing the box and leaving it sets Value to 0 without clamping, so the result can
-            // lie outside Min..Max.
+            // Leaving the box commits the typed number, clamped to the range. Clearing the box and
+            // leaving it sets Value to 0 without clamping, so the result can lie outside Min..Max.
             if (text.Text == "") Value = 0;
+            else Value = LimitRange(ParseValue(text.Text));
+            text.Text = UnparseValue(Value);
         }
 
         public void OpenNumPad()
@@ -242,6 +246,10 @@ namespace SA01
             // Marks the pad as freshly opened before it is seeded with the current value, then
             // gives it focus so typing goes straight to the pad.
             numpad.IsFirstOpen = true;
+            // The pad clamps the 'k', wheel and drag changes to these limits.
+            numpad.Min = (double)Min;
+            numpad.Max = (double)Max;
+            numpad.Units = Units;
             numpad.SetValue(Value.ToString());
             popup.IsOpen = true;
             numpad.textBox.Focus();
@@ -269,6 +277,12 @@ namespace SA01
             if(e.Key == Key.Escape && popup.IsOpen)
             {
                 popup.IsOpen=false;
+                e.Handled = true;
+            }
+            // Enter commits the typed number as leaving the box does.
+            if (e.Key == Key.Enter && text.IsKeyboardFocusWithin)
+            {
+                Text_LostFocus(text, e);
                 e.Handled = true;
             }
         }

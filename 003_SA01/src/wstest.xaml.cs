@@ -12,8 +12,8 @@ namespace SA01 {
         }
 
         private void Btn_Click(object sender, RoutedEventArgs e) {
-            // A new server is created on every click.
-            ws = new WebServer();
+            // One server serves every click: a second one could not bind port 80 again.
+            if(ws == null) { ws = new WebServer(); }
             // Sends 10000 frames of 1000 values in [100, 200) every 20 ms, about 50 per second for
             // roughly 200 s. Random is used only from this thread.
             Thread Thr = new Thread(() => {
