@@ -432,6 +432,7 @@ namespace SA01
                 CloseWidget(wAveraging);
                 CloseWidget(wPhosphor);
                 CloseWidget(wMarkers);
+                CloseWidget(wScaling);
                 CloseWidget(WidgetMath);
                 CloseWidget(WidgetResampler);
             }
@@ -515,7 +516,7 @@ namespace SA01
 
         private void Widget_PinnedChanged(object sender, bool isPinned)
         {
-            if (wAveraging.IsExpanded || wMarkers.IsExpanded || wPhosphor.IsExpanded)
+            if (wAveraging.IsExpanded || wMarkers.IsExpanded || wPhosphor.IsExpanded || wScaling.IsExpanded)
             {
                 LeftPanelColumn.Width = new GridLength(220);
             }

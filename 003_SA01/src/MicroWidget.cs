@@ -1,7 +1,9 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Threading;
 using MaterialDesignThemes.Wpf;
 
 // The default look of MicroWidget is in Themes/Generic.xaml of this assembly.
@@ -85,9 +87,14 @@ namespace SA01
             PlaceDetail();
         }
 
+        /// <summary>
+        /// The card takes clicks again only after the click that closed the popup has been handled.
+        /// </summary>
         private static void IsPopupOpenChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            if (NoClickCard != null) { NoClickCard.IsHitTestVisible = !(bool)e.NewValue; }
+            if (NoClickCard == null) { return; }
+            if ((bool)e.NewValue) { NoClickCard.IsHitTestVisible = false; }
+            else { NoClickCard.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(() => NoClickCard.IsHitTestVisible = true)); }
         }
 
         /// <summary>
