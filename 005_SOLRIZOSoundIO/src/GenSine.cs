@@ -21,7 +21,7 @@ namespace SOLRIZO.SoundIO
 		}
 		double gain_mul;
 
-		double Fs;
+		public double Fs { get; set; }
 		double W;
 
 		/// <summary>
@@ -46,6 +46,13 @@ namespace SOLRIZO.SoundIO
 
 		double maxPhase = Math.PI * 2;
 		double pipi = Math.PI * 2;
+
+		/// <summary>
+		/// Default initialize (SignalFactory): -6 dB, 1 kHz at 48 kHz; Fs is set with the parameters
+		/// </summary>
+		public GenSine() : this(-6, 48000, 1000, 0)
+		{
+		}
 
 		/// <summary>
 		/// Full initialize

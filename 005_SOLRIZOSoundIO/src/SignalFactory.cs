@@ -10,6 +10,11 @@ namespace SOLRIZO.SoundIO
     public class SignalFactory
     {
         /// <summary>
+        /// The one factory, shared by the generator view and the Dummy recorder.
+        /// </summary>
+        public static SignalFactory Instance { get; } = new SignalFactory();
+
+        /// <summary>
         /// Constructor is private, so the factory is only built from inside this class; it fills
         /// the generator list once from SignalGen subclasses that carry a SignalGenAttribute.
         /// </summary>
@@ -22,10 +27,12 @@ namespace SOLRIZO.SoundIO
                 .Where(a => a.Attribute != null)
                 .Select(a =>
                 {
-                    // Duplicate generator names make Dictionary.Add throw, so each attributed
-                    // class needs a unique name.
-                    genTypes.Add(a.Name, a.Type);
+                    // Keyed by the display name that Generators show; duplicate names make
+                    // Dictionary.Add throw, so each attributed class needs a unique name.
                     var gen = a.Attribute;
+                    genTypes.Add(gen.Name, a.Type);
+                    // Each parameter starts at the value a default-built generator holds.
+                    var defaults = Activator.CreateInstance(a.Type);
                     // Params is cleared before refilling, so a cached attribute instance never
                     // ends up with a doubled parameter list.
                     gen.Params.Clear();
@@ -33,12 +40,14 @@ namespace SOLRIZO.SoundIO
                         .GetProperties<SignalGenParamAttribute>(a.Type)
                         .ForEach(b =>
                         {
+                            b.Attribute.Value = Convert.ToDouble(a.Type.GetProperty(b.Name).GetValue(defaults));
                             gen.Params.Add(b.Attribute);
                         });
                     return gen;
                 })
                 .ToList()
                 .ForEach(a => Generators.Add(a));
+            Selected = Generators.FirstOrDefault();
         }
 
         /// <summary>
@@ -61,6 +70,11 @@ namespace SOLRIZO.SoundIO
         }
 
         public ObservableCollection<SignalGenAttribute> Generators { get; } = new ObservableCollection<SignalGenAttribute>();
+
+        /// <summary>
+        /// The generator the Dummy recorder's "Generator" device plays, with its Params' values.
+        /// </summary>
+        public SignalGenAttribute Selected { get; set; }
         Dictionary<string, Type> genTypes = new Dictionary<string, Type>();
     }
 }

@@ -30,6 +30,11 @@ namespace SOLRIZO.SoundIO
 
         public string Unit { get; set; }
 
+        /// <summary>
+        /// The value chosen for the parameter (SignalFactory starts it at the generator's default).
+        /// </summary>
+        public double Value { get; set; }
+
         public SignalGenParamAttribute(string name, string unit)
         {
             Name = name;

@@ -9,8 +9,9 @@ namespace SOLRIZO.SoundIO
 {
     /// <summary>
     /// Records from no device: its devices are the test-signal schemes of the analyzer modes THD,
-    /// IMD and phase noise. Both channels of the chosen scheme are pushed through SetData, paced in
-    /// real time by a thread of its own.
+    /// IMD and phase noise, and the generator chosen in SignalFactory (on both channels). Both
+    /// channels of the chosen scheme are pushed through SetData, paced in real time by a thread of
+    /// its own.
     /// </summary>
     public class SoundRecorderDUMMY : SoundRecorder
     {
@@ -26,6 +27,7 @@ namespace SOLRIZO.SoundIO
                 new ListItem() { ID = "THD", Name = "THD 1 kHz" },
                 new ListItem() { ID = "IMD", Name = "IMD 19 kHz + 20 kHz" },
                 new ListItem() { ID = "PhaseNoise", Name = "Phase Noise 1 kHz" },
+                new ListItem() { ID = "Generator", Name = "Generator" },
             });
             return base.SetDevice();
         }
@@ -55,6 +57,15 @@ namespace SOLRIZO.SoundIO
                 scheme = new SchemeIMD(rate, -140, -130, -130, 19000, 20000);
             else if (Device.Value.ID == "PhaseNoise")
                 scheme = new SchemePhaseNoise(rate, -140, -130, -130, 1000, -100);
+            else if (Device.Value.ID == "Generator")
+            {
+                // The parameters as the generator view left them, at this recorder's rate.
+                var chosen = SignalFactory.Instance.Selected;
+                var values = chosen.Params.ToDictionary(a => a.Name, a => a.Value);
+                values["Fs"] = rate;
+                var gen = SignalFactory.Instance.Get(chosen.Name, values);
+                scheme = new SignalScheme() { Fs = rate, out_l = gen, out_r = gen };
+            }
             else
                 scheme = new SchemeTHD(rate, -140, -130, -130, 1000);
             // Integer depths are quantised as a converter of that depth would (sign bit apart).

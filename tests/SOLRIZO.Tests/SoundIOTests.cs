@@ -56,7 +56,7 @@ namespace SOLRIZO.Tests
             f.Driver.Items.First(i => i.ID == "10").Checked = true;
             Assert.IsType<SoundRecorderDUMMY>(f.Recorder);
             Assert.Equal("Dummy", f.Recorder.Name);
-            Assert.Equal(3, f.Device.Items.Count);
+            Assert.Equal(4, f.Device.Items.Count);
             Assert.Throws<KeyNotFoundException>(() => f.CreateInstance());
 
             f.Device.Items.First(i => i.ID == "IMD").Checked = true;
@@ -127,6 +127,30 @@ namespace SOLRIZO.Tests
                 Assert.Equal(block.BufferStatus.NewSamples, reader.SampleCount);
             }
             File.Delete(wav);
+        }
+
+        [Fact]
+        public void Dummy_PlaysTheGeneratorChosenInTheFactoryOnBothChannels()
+        {
+            // Listed under its display name, with the parameters a default-built sine holds.
+            var sine = SignalFactory.Instance.Generators.Single(g => g.Name == "Sine");
+            Assert.Equal(new[] { "Level dB -6", "F Hz 1000", "Phase deg 0" }, sine.Params.Select(p => $"{p.Name} {p.Unit} {Math.Round(p.Value, 6)}"));
+            Assert.IsType<GenSine>(SignalFactory.Instance.Get(sine.Name, new Dictionary<string, double>()));
+            SignalFactory.Instance.Selected = sine;
+            sine.Params.Single(p => p.Name == "F").Value = 3000;
+            sine.Params.Single(p => p.Name == "Level").Value = -20;
+
+            var rec = DummyFactory("Generator", "96000", "-32").CreateInstance();
+            rec.WriteToFile = false;
+            rec.Start();
+            var block = rec.SlidingBuffer(9600, 9600, CancellationToken.None, 0, 0, WaveMath.DualChannel, new SRCSettings());
+            rec.Stop();
+            var l = new double[9600];
+            var r = new double[9600];
+            block.CopyTailTo(l, 0);
+            block.CopyTailTo(r, 1);
+            Assert.Equal(0.1, Amp(l, 96000, 3000), 3);
+            Assert.Equal(l, r);
         }
 
         [Fact]
