@@ -97,8 +97,6 @@ namespace SA01.FFTAnalyzer
                 // name.
                 recorder.FilePath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\SOLRIZO SA01\\aaa2.wav";
                 recorder.Start();
-                Settings.ResamplerInfo.SRCSettings.SRC_SourceFs = recorder.Fs;
-                Settings.ResamplerInfo.InitSRCSettings();
                 Settings.RecordingState = ProcessingStates.Alive;
                 return null;
             }
@@ -118,7 +116,8 @@ namespace SA01.FFTAnalyzer
         }
 
         /// <summary>
-        /// Prepares the analysis of the recorder's rate; false when there is no recorder.
+        /// Prepares the analysis of the recorder's rate (the resampler's source rate, also for a
+        /// recorder handed on); false when there is no recorder.
         /// </summary>
         public bool StartFFT()
         {
