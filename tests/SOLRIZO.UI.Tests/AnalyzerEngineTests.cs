@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml;
+using System.Xml.Serialization;
 using SA01.FFTAnalyzer;
 using SOLRIZO.FFT;
 using Xunit;
@@ -75,6 +77,39 @@ namespace SOLRIZO.UI.Tests
             Assert.Equal(0.5, Db(p, PerformanceData.PerformanceItemType.ADCLeft), 1);
             Assert.Equal("16k/48k", p.Items.First(i => i.ItemType == PerformanceData.PerformanceItemType.FFT).DispValue);
             Assert.Contains(p.SortedItems, i => i.DispDescription == "Level" && i.DispValue == "-6.0dB");
+        }
+
+        // The program's preset files as SA01 reads them (XMLIO.Load of a WindowModel), as far as
+        // Linux allows: the WindowModel's Analyzer element, read as the FFTAnalyzerModel it holds.
+        static FFTAnalyzerModel Preset(string name)
+        {
+            using (var reader = XmlReader.Create(Path.Combine(AppContext.BaseDirectory, "Presets", name + ".xml")))
+            {
+                reader.ReadToDescendant("Analyzer");
+                var model = (FFTAnalyzerModel)new XmlSerializer(typeof(FFTAnalyzerModel), new XmlRootAttribute("Analyzer")).Deserialize(reader);
+                model.Deserialized();
+                return model;
+            }
+        }
+
+        [Fact]
+        public void Presets_GiveTheirModeAndTheThdPresetMeasures()
+        {
+            foreach (var mode in new[] { SignalAnalyzerMode.THD, SignalAnalyzerMode.IMD, SignalAnalyzerMode.MultiTone, SignalAnalyzerMode.Noise, SignalAnalyzerMode.PhaseNoise })
+                Assert.Equal(mode, Preset(mode.ToString()).Analyzer.Settings.AnalyzerMode.Value);
+
+            // LoadSettings keeps the device in use.
+            var m = Preset("THD");
+            m.DeviceInfo = DummyModel("THD").DeviceInfo;
+            m.HasWWW = false;
+            var engine = Start(m);
+            var v = NextFrame(engine, s => s.Harmonics.ContainsKey("C1"));
+            engine.Dispose();
+
+            Assert.Equal(FFT.FFT.FFTResolution.FFT65536, m.SamplingInfo.FFTResolution.Value);
+            Assert.InRange(v.Harmonics["C1"].CenterF, 999, 1001);
+            Assert.Equal(new[] { "C1", "H2", "H3", "H4", "H5", "H6", "H7", "H8", "H9" }, v.Harmonics.Keys);
+            Assert.InRange(v.Harmonics["H2"].Data.MaxDB, -110, -100);
         }
 
         [Fact]
