@@ -64,9 +64,9 @@ namespace SOLRIZO.UI
                     if (Depth >= 2)
                     {
 
-                        // After this trim the queue holds at most Depth spans, and Depth + 1 once
+                        // After this trim the queue holds at most Depth - 1 spans, and Depth once
                         // the new frame is enqueued.
-                        while ((Data.Count - 1) >= Depth)
+                        while (Data.Count >= Depth)
                             Data.Dequeue();
 
                         Data.Enqueue(span);
@@ -1592,7 +1592,10 @@ namespace SOLRIZO.UI
                     var markerData = Slider.Integrate(fftResult, marker, XCache, AntyDoubleCount);
 
                     if (AnalyzerMode == SignalAnalyzerMode.PhaseNoise)                    
+                    {
                         markerData.Frequency = markerData.Frequency - CarriersFreq[0];                    
+                        markerData.XPos = XCache[0];
+                    }
 
                     if (markerData.Bins > 0)
                     {
@@ -1643,6 +1646,9 @@ namespace SOLRIZO.UI
                         marker.CenterF -= CarriersFreq[0];
                         marker.StartF -= CarriersFreq[0];
                         marker.StopF -= CarriersFreq[0];
+                        // The trace shows each bin at the pixel of its offset from the carrier, and so
+                        // does the marker.
+                        frequenceData.XPos = XCache[(int)(marker.CenterF / BinWidth)];
                     }
 
 

@@ -74,7 +74,7 @@ namespace SOLRIZO.UI.Tests
 
             var p = m.Performance;
             Assert.Equal(-6.02, Db(p, PerformanceData.PerformanceItemType.Level), 1);
-            Assert.Equal(0.5, Db(p, PerformanceData.PerformanceItemType.ADCLeft), 1);
+            Assert.Equal(50, Db(p, PerformanceData.PerformanceItemType.ADCLeft), 0);
             Assert.Equal("16k/48k", p.Items.First(i => i.ItemType == PerformanceData.PerformanceItemType.FFT).DispValue);
             Assert.Contains(p.SortedItems, i => i.DispDescription == "Level" && i.DispValue == "-6.0dB");
         }
@@ -112,6 +112,35 @@ namespace SOLRIZO.UI.Tests
             Assert.InRange(v.Harmonics["H2"].Data.MaxDB, -110, -100);
         }
 
+        // The chart's render pass holds frameLock while it reads a frame; the frame thread still
+        // waits for samples and computes its spectra meanwhile.
+        class HeldEngine : FFTAnalyzerBase
+        {
+            public readonly ManualResetEventSlim Viewing = new ManualResetEventSlim();
+            public HeldEngine(FFTAnalyzerModel model) : base(model) { }
+            public object FrameLock => frameLock;
+            protected override int[] PixelMap(int bins, double binWidth, out int width)
+            {
+                Viewing.Set();
+                return base.PixelMap(bins, binWidth, out width);
+            }
+        }
+
+        [Fact]
+        public void Frame_IsComputedWhileTheChartHoldsTheLock()
+        {
+            var engine = new HeldEngine(DummyModel("THD"));
+            Assert.Null(engine.StartRecorder());
+            Assert.True(engine.StartFFT());
+            lock (engine.FrameLock)
+            {
+                engine.InitThreads();
+                Assert.True(engine.Viewing.Wait(15000));
+            }
+            NextFrame(engine);
+            engine.Dispose();
+        }
+
         [Fact]
         public void Restart_HandsTheRunningRecorderOnAndCloseStopsIt()
         {
@@ -146,12 +175,13 @@ namespace SOLRIZO.UI.Tests
             m.AVGInfo.AVG_SyncFFT.Value = AverageDepth.D005;
             m.AVGInfo.AVG_ViewFFT.Value = AverageDepth.D005;
             var engine = Start(m);
-            var v = NextFrame(engine, s => engine.Display.Data.Count >= 3 && s.Harmonics.ContainsKey("C1"));
+            NextFrame(engine, s => engine.Display.Data.Count >= 5);
+            var v = NextFrame(engine, s => s.Harmonics.ContainsKey("C1"));
             engine.Dispose();
 
             Assert.Equal(-6.02, v.Harmonics["C1"].Data.MaxDB, 0);
             Assert.True(Db(m.Performance, PerformanceData.PerformanceItemType.AVG_Wave) > 0);
-            Assert.True(Db(m.Performance, PerformanceData.PerformanceItemType.AVG_Display) >= 3);
+            Assert.Equal(5, Db(m.Performance, PerformanceData.PerformanceItemType.AVG_Display));
         }
 
         [Fact]

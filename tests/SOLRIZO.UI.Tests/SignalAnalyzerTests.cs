@@ -106,6 +106,9 @@ namespace SOLRIZO.UI.Tests
             Assert.Equal(300, v.FFTFreqOffset);
             Assert.Equal(0, v.Harmonics["C1"].Data.Frequency);
             var band = v.Harmonics["H5"];
+            // Drawn where the trace shows the offset: bin 385 - 300 at 4 bins a pixel.
+            Assert.Equal(85 / 4, band.Data.XPos);
+            Assert.Equal(0, v.Harmonics["C1"].Data.XPos);
             Assert.Equal(950, band.StartF, 9);
             Assert.Equal(1050, band.StopF, 9);
             Assert.Equal(-60, band.Data.MaxDB, 6);
@@ -134,14 +137,17 @@ namespace SOLRIZO.UI.Tests
             var d = new Display();
             var second = Floor();
             second.Power = second.Power.Select(p => 3 * p).ToArray();
+            var third = Floor();
+            third.Power = third.Power.Select(p => 5 * p).ToArray();
 
-            d.Insert(Analyze(Floor(), SignalAnalyzerMode.Off, markers), 4);
-            d.Insert(Analyze(second, SignalAnalyzerMode.Off, markers), 4);
+            d.Insert(Analyze(Floor(), SignalAnalyzerMode.Off, markers), 2);
+            d.Insert(Analyze(second, SignalAnalyzerMode.Off, markers), 2);
+            d.Insert(Analyze(third, SignalAnalyzerMode.Off, markers), 2);
 
             Assert.Equal(2, d.Current.AveragesCount);
             Assert.Equal(Fs, d.Current.Fs);
-            Assert.All(d.Current.Span, s => Assert.Equal(10 * Math.Log10(2e-10), s.RMSDB, 9));
-            Assert.Equal(10 * Math.Log10(2e-10), d.Current.Markers["M1"].Data.RMSDB, 9);
+            Assert.All(d.Current.Span, s => Assert.Equal(10 * Math.Log10(4e-10), s.RMSDB, 9));
+            Assert.Equal(10 * Math.Log10(4e-10), d.Current.Markers["M1"].Data.RMSDB, 9);
 
             var single = Analyze(second, SignalAnalyzerMode.Off, markers);
             d.Insert(single, 1);

@@ -179,7 +179,7 @@ namespace SA01.FFTAnalyzer
         {
             for (int i = 0; i < frames && lastResult != null; i++)
             {
-                lock (frameLock) View(lastResult);
+                View(lastResult);
                 Render();
             }
         }
@@ -209,7 +209,7 @@ namespace SA01.FFTAnalyzer
                 pace.Restart();
                 try
                 {
-                    lock (frameLock) Frame(token);
+                    Frame(token);
                 }
                 catch (Exception)
                 {
@@ -273,8 +273,11 @@ namespace SA01.FFTAnalyzer
             spectraCount = Math.Min(spectraCount + 1, spectraDepth);
 
             View(result);
-            lastResult = result;
-            lastWave = left;
+            lock (frameLock)
+            {
+                lastResult = result;
+                lastWave = left;
+            }
             hasNewFrame = true;
 
             Statistics(buffer.BufferStatus, N, fs, left, right);
@@ -296,7 +299,7 @@ namespace SA01.FFTAnalyzer
             var span = new SignalAnalyzer.ViewSpan(result, model.AVGInfo.AVG_VBW.IntValue, xcache, width, markers, bw, measurement);
             if (span.Span == null) return;
             SignalAnalyzer.ViewSpan.CalcNoiseFloor(ref span, measurement.SpursThreshold.IntValue);
-            Display.Insert(span, model.AVGInfo.AVG_ViewFFT.IntValue);
+            lock (frameLock) Display.Insert(span, model.AVGInfo.AVG_ViewFFT.IntValue);
         }
 
         private void Statistics(BufferStatusInfo status, int N, double fs, double[] left, double[] right)
@@ -310,8 +313,8 @@ namespace SA01.FFTAnalyzer
                 fpsFrames = 0;
                 fpsClock.Restart();
             }
-            performance.Update(PerformanceItemType.ADCLeft, status.Peak, 1);
-            performance.Update(PerformanceItemType.ADCRight, status.Peak2, 1);
+            performance.Update(PerformanceItemType.ADCLeft, status.Peak * 100, 100);
+            performance.Update(PerformanceItemType.ADCRight, status.Peak2 * 100, 100);
             performance.Update(PerformanceItemType.BUF_New, status.NewSamples, N);
             performance.Update(PerformanceItemType.BUF_Old, status.TruncatedSamples, N);
             performance.Update(PerformanceItemType.BUF_Input, status.InputBufferLen, N);
