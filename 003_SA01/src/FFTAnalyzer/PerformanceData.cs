@@ -142,22 +142,24 @@ namespace SA01.FFTAnalyzer
 
             public bool Update(double value, double maxValue)
             {
-                // Changes of 0.1 or less in either figure are ignored, so the display text is not
-                // rebuilt for jitter.
+                // Changes of 0.1 or less in either figure from the shown one are ignored, so the
+                // display text is not rebuilt for jitter.
                 bool ValueChanged = Math.Abs(Value - value) > 0.1 || Math.Abs(MaxValue - maxValue) > 0.1;
                 bool VisibilityChanged = IsVisible != (AlwaysOn || (value > 0.01 && maxValue > 0.01));
 
                 IsVisible = AlwaysOn || (value > 0.01 && maxValue > 0.01);
-                MaxValue = maxValue;
-                Value = value;
+                // Visibility flags accumulate until the consumer clears them, so a flip is never
+                // lost between polls.
+                HasVisibilityChanges |= VisibilityChanged;
 
                 if (ValueChanged)
                 {
+                    // Value and MaxValue keep the figures last shown, so a slow drift adds up
+                    // until it passes 0.1.
+                    MaxValue = maxValue;
+                    Value = value;
                     CalcDisplayValue();
                     HasChanges = true;
-                    // Visibility flags accumulate until the consumer clears them, so a flip is
-                    // never lost between polls.
-                    HasVisibilityChanges |= VisibilityChanged;
                 }
 
                 return (ValueChanged);
