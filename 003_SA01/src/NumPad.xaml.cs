@@ -169,17 +169,21 @@ namespace SA01 {
         public void SetValue(double val) {
             var newValue = LimitRange(val);
             // The digits are kept unsigned and rounded to two places. The sign lives in its own
-            // TextBlock.
-            textBox.Text = $"{Math.Round(Math.Abs(newValue), 2)}";
+            // TextBlock and is set first, so the preview raised by the digits carries it; a sign
+            // change that leaves the digits as they are raises the preview here.
+            string digits = $"{Math.Round(Math.Abs(newValue), 2)}";
+            bool signOnly = textBox.Text == digits && sign.Text != (newValue < 0 ? "-" : "");
             sign.Text = newValue < 0 ? "-" : "";
+            textBox.Text = digits;
+            if(signOnly) { OnPreviewChange?.Invoke(GetStringValue()); }
         }
 
         /// <summary>
         /// Not clamped. Every '-' is stripped, and any '-' makes the value negative.
         /// </summary>
         public void SetValue(string val) {
-            textBox.Text = val.Replace("-", "");
             sign.Text = val.Contains("-") ? "-" : "";
+            textBox.Text = val.Replace("-", "");
         }
 
         private void Slider_MouseMove(object sender, MouseEventArgs e) {
@@ -218,9 +222,10 @@ namespace SA01 {
 
         private void slider_PreviewMouseWheel(object sender, MouseWheelEventArgs e) {
             double value = GetValue();
-            // The step is proportional to the value. For example, 1000 with Delta 120 gives +120.
-            // At 0 the floor of ±0.01 still lets the wheel move away from zero.
-            double step = value / 1000.0 * e.Delta;
+            // The step is proportional to the value's size and follows the wheel. For example, 1000
+            // or -1000 with Delta 120 gives +120. At 0 the floor of ±0.01 still lets the wheel move
+            // away from zero.
+            double step = Math.Abs(value) / 1000.0 * e.Delta;
             if(Math.Abs(step) < 0.01) {
                 step = e.Delta < 0 ? -0.01 : 0.01;
             }
