@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -60,8 +61,8 @@ namespace SA01 {
         }
 
         /// <summary>
-        /// Splits the children greedily into columns. Returns true only when the column count, or
-        /// the count in any column, differs from the current layout.
+        /// Splits the children greedily into columns. Returns true only when the column count, the
+        /// count in any column, or the column or row of any child differs from the current layout.
         /// </summary>
         private bool SetupMatrix() {
             m_elementList = new List<List<FrameworkElement>>();
@@ -94,6 +95,9 @@ namespace SA01 {
                 List<FrameworkElement> item = m_elementList[i];
                 Grid panel=m_wrapPanel.Children[i] as Grid;
                 if (item.Count != panel.Children.Count) { return true; }
+                for (int j = 0; j < item.Count; j++) {
+                    if (item[j].Parent != panel || Grid.GetRow(item[j]) != j) { return true; }
+                }
             }
             return false;
         }
@@ -118,8 +122,12 @@ namespace SA01 {
             for(int i = 0; i < m_elementList.Count; i++) {
                 List<FrameworkElement> element = m_elementList[i];
                 Grid panel = m_wrapPanel.Children[i] as Grid;
-                // Rows are rebuilt on every pass to match the new item order.
+                // Rows are rebuilt on every pass to match the new item order, and items no longer
+                // in this column, such as removed ones, leave it.
                 panel.RowDefinitions.Clear();
+                foreach(var old in panel.Children.OfType<FrameworkElement>().Where(a => !element.Contains(a)).ToList()) {
+                    panel.Children.Remove(old);
+                }
                 for(int j = 0; j < element.Count; j++) {
                     FrameworkElement item = element[j];
                     GridLength height = GetWrapHeight(item);
