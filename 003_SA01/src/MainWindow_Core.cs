@@ -194,14 +194,14 @@ namespace SA01
         }
 
         /// <summary>
-        /// The removed tab's file is deleted and no file stays current, so the next selection saves
-        /// nothing over it. Errors are ignored.
+        /// The removed tab's file is deleted. If it was the tab in use, no file stays current, so
+        /// the next selection saves nothing over it. Errors are ignored.
         /// </summary>
         private void Tabs_ItemRemoved(PresetTabItem item)
         {
             try
             {
-                currentSettingsFile = null;
+                if (currentSettingsFile == item.FileName) { currentSettingsFile = null; }
                 var DEL = GetSettingsPath(item.Title, "", true);
                 if (File.Exists(DEL)) { File.Delete(DEL); }
             }
@@ -307,9 +307,8 @@ namespace SA01
             }
 
             //Perform self-check
-            if (!selfCheck)
+            if (!System.Threading.Interlocked.Exchange(ref selfCheck, true))
             {
-                selfCheck = true;
                 SelfCheck();
             }
         }

@@ -34,9 +34,9 @@ namespace SA01
                 Int32 x = (int)position.X;
                 Int32 y = (int)position.Y;
                 // lParam packs screen coordinates as x in the low 16 bits and y in the high 16
-                // bits. Negative x (a monitor left of the primary) sign-extends into the y half
-                // once it is ORed in.
-                NativeMethods.SendMessage(hwnd, ControlzEx.Standard.WM.NCLBUTTONDOWN, new IntPtr((int)(HT.CAPTION)), new System.IntPtr(x | (y << 16)));
+                // bits. x is masked to its 16 bits, so a negative x (a monitor left of the
+                // primary) does not sign-extend into the y half.
+                NativeMethods.SendMessage(hwnd, ControlzEx.Standard.WM.NCLBUTTONDOWN, new IntPtr((int)(HT.CAPTION)), new System.IntPtr((x & 0xFFFF) | (y << 16)));
                 return;
             }
             if (e.ClickCount != 2)
