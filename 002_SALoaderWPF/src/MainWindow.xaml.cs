@@ -131,7 +131,7 @@ namespace SA_Loader_WPF
 
         private void closeButton_PreviewMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            this.Shutdown("wait");
+            this.Shutdown("close");
         }
     }
 }
