@@ -232,12 +232,14 @@ namespace SOLRIZO.SoundIO
             IsRunning = true;
         }
         /// <summary>
-        /// The writer is disposed before IsRunning is cleared and OnStop runs.
+        /// The writer is disposed before IsRunning is cleared and OnStop runs; a new start writes
+        /// a new file.
         /// </summary>
         public virtual void Stop()
         {
             if (waveWriter != null)
                 waveWriter.Dispose();
+            waveWriter = null;
             IsRunning = false;
             OnStop?.Invoke();
         }
@@ -319,9 +321,21 @@ namespace SOLRIZO.SoundIO
             if (FilePath == null)
                 return;
             // The writer is created on the first write, mono at Fs, with "aaa2" in the path
-            // replaced by the cleaned device name.
+            // replaced by the cleaned device name. A file that cannot be created goes to
+            // ErrorMessage and ends the writing; the measurement goes on.
             if (waveWriter == null)
-                waveWriter = new WaveWriter(FilePath.Replace("aaa2", MakeValidFileName(Device.SelectedItem)), Fs, 1);
+            {
+                try
+                {
+                    waveWriter = new WaveWriter(FilePath.Replace("aaa2", MakeValidFileName(Device.SelectedItem)), Fs, 1);
+                }
+                catch (Exception ex)
+                {
+                    ErrorMessage = ex.Message;
+                    WriteToFile = false;
+                    return;
+                }
+            }
             waveWriter.Write(samples);
         }
        

@@ -23,15 +23,14 @@ namespace SOLRIZO.SoundIO
             waveFormat = new WaveFormat(SampleRate, 24, 1);
 
             
-            // If the file cannot be created, the writer stays null and every Write and Dispose
-            // quietly does nothing.
+            // If the file cannot be created, the failure goes on to the caller.
             try
             {
                 waveFileWriter = new WaveFileWriter(FileName, waveFormat);
             }
             catch(Exception)
             {
-
+                throw;
             }
             
         }

@@ -127,6 +127,23 @@ namespace SOLRIZO.Tests
                 Assert.Equal(block.BufferStatus.NewSamples, reader.SampleCount);
             }
             File.Delete(wav);
+
+            // A new start writes a new file.
+            rec.Start();
+            block = rec.SlidingBuffer(4800, 4800, CancellationToken.None, 0, 0, WaveMath.Left, new SRCSettings());
+            rec.Stop();
+            using (var reader = new WaveFileReader(wav))
+                Assert.Equal(block.BufferStatus.NewSamples, reader.SampleCount);
+            File.Delete(wav);
+
+            // A file that cannot be created is reported, and the measurement goes on.
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            rec.FilePath = Path.Combine(dir, "x.wav");
+            rec.Start();
+            block = rec.SlidingBuffer(4800, 4800, CancellationToken.None, 0, 0, WaveMath.Left, new SRCSettings());
+            rec.Stop();
+            Assert.True(block.BufferStatus.NewSamples >= 4800);
+            Assert.Contains(dir, rec.ErrorMessage);
         }
 
         [Fact]
