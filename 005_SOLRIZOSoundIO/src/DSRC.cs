@@ -462,7 +462,7 @@ namespace SOLRIZO.SoundIO
             var xx1_2 = xx1 * xx1;
             var xx2_2 = xx2 * xx2;
 
-            var A = (xx1 * (yy0 - yy2) + xx0 * (yy0 + yy2 + yy0 - yy1) + xx2 * (yy1 - yy0)) / (xx0 * (xx2_2 - xx1_2) + xx1 * (xx0_2 - xx2_2) + xx2 * (xx1_2 - xx0_2));
+            var A = (xx1 * (yy0 - yy2) + xx0 * (yy2 - yy1) + xx2 * (yy1 - yy0)) / (xx0 * (xx2_2 - xx1_2) + xx1 * (xx0_2 - xx2_2) + xx2 * (xx1_2 - xx0_2));
             var B = ((yy0 - yy2) - A * (xx0_2 - xx2_2)) / (xx0 - xx2);
             var C = yy0 - B * xx0 - A * xx0_2;
 
@@ -491,7 +491,7 @@ namespace SOLRIZO.SoundIO
             var X1_2 = X1 * X1;
             var X2_2 = X2 * X2;
 
-            var A = (X1 * (Y0 - Y2) + X0 * (Y0 + Y2 + Y0 - Y1) + X2 * (Y1 - Y0)) / (X0 * (X2_2 - X1_2) + X1 * (X0_2 - X2_2) + X2 * (X1_2 - X0_2));
+            var A = (X1 * (Y0 - Y2) + X0 * (Y2 - Y1) + X2 * (Y1 - Y0)) / (X0 * (X2_2 - X1_2) + X1 * (X0_2 - X2_2) + X2 * (X1_2 - X0_2));
             var B = ((Y0 - Y2) - A * (X0_2 - X2_2)) / (X0 - X2);
             var C = Y0 - B * X0 - A * X0_2;
 
@@ -673,7 +673,9 @@ namespace SOLRIZO.SoundIO
 
                     if (Z0.DetectCrossing(0, DoFilter, TargetFrequency))
                     {
-                        T2 = Z0.T2;
+                        // The detector corrects the input period; the same correction scales the
+                        // output period, so the conversion ratio is kept.
+                        T2 = Z0.T2 * T_OUT / T_IN;
                     }
                 }
                 if (!PLL || !DoFilter)

@@ -274,6 +274,20 @@ namespace SOLRIZO.Tests
             run(new SRCSettings { SRC_Enabled = true, SRC_TargetFs = 96000 });
             run(new SRCSettings { SRC_Enabled = true, SRC_TargetFs = 96000, LeftChannelSync = false });
             Assert.False(r.SRC_Settings.LeftChannelSync);
+
+            // Locked to the carrier, a 96000 output keeps its ratio: 2.002 output samples per input sample.
+            var locked = new DSRC(48000, 96000, 4, false, DSRC.ResampleInterpolationMode.Linear, true, 1000, true, 0);
+            locked.Convert(tone.Signal(9600, ++batch).ToList(), null);
+            Assert.InRange(locked.Convert(tone.Signal(9600, ++batch).ToList(), null).Item1.Count, 19210, 19230);
+        }
+
+        [Fact]
+        public void DSRC_QuadraticsPassThroughTheirPoints()
+        {
+            // Samples of y = x*x at x 1, 2, 3; the Ex form fits the midpoints (1.5, 2.5), (2, 4), (2.5, 6.5).
+            var d = new DSRC(48000, 48000, 4, false, DSRC.ResampleInterpolationMode.Linear, false, 1000, false, 0);
+            Assert.Equal(6.25, d.QuadraticFullInterpolation(1, 1, 2, 4, 3, 9, 2.5, false), 9);
+            Assert.Equal(4, d.QuadraticFullInterpolationEx(1, 1, 2, 4, 3, 9, 2, false), 9);
         }
 
         [Fact]
