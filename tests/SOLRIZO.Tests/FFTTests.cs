@@ -45,6 +45,7 @@ namespace SOLRIZO.Tests
 
             Assert.Equal(2.0, comp.Amplitude, 2);
             Assert.Equal(1.633, comp.Power, 2);
+            Assert.Equal(4.26, comp.PowerDB, 2);
             Assert.Equal(1.5, comp.Noise, 2);
         }
 

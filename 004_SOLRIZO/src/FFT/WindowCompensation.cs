@@ -33,7 +33,7 @@ namespace SOLRIZO.FFT
         {
             {
                 AmplitudeDB = Math.Log10(Amplitude) * 20;
-                PowerDB = Math.Log10(Power) * 10;
+                PowerDB = Math.Log10(Power) * 20;
                 NoiseDB = Math.Log10(Noise) * 10;
             }
         }
