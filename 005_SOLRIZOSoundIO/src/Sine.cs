@@ -41,10 +41,9 @@ namespace SOLRIZO.SoundIO
 
         public override double Signal()
         {
-            // The random factor compounds on w, so the frequency random-walks away from f rather
-            // than staying near it.
-            w *= 1 + (R.NextDouble() - 0.5) * PhaseNoise;
-            tempSeed += w;
+            // The random factor scales this step only, so the frequency jitters around f rather
+            // than walking away from it.
+            tempSeed += w * (1 + (R.NextDouble() - 0.5) * PhaseNoise);
             // Wrapping keeps the accumulated phase small enough to preserve Sin precision over
             // long runs.
             if (tempSeed > maxPhase)

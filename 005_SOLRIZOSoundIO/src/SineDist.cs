@@ -43,8 +43,7 @@ namespace SOLRIZO.SoundIO
 
         public override double Signal()
         {
-            w *= 1+(R.NextDouble()-0.5)* PhaseNoise;
-            tempSeed += w;
+            tempSeed += w * (1+(R.NextDouble()-0.5)* PhaseNoise);
             if (tempSeed > maxPhase)
             {
                 tempSeed -= maxPhase;

@@ -313,6 +313,12 @@ namespace SOLRIZO.Tests
             var pn = new SchemePhaseNoise(48000, -140, -130, -130, 1000, -100).Gen(4800);
             Assert.Equal(0.501, Amp(pn.Item1, 48000, 1000), 2);
 
+            // Phase noise jitters each step around the tone's frequency.
+            var jittered = new Sine(48000, 1000, 0, 0, 0.1);
+            Assert.True(Amp(Enumerable.Range(0, 4800).Select(i => jittered.Signal()).ToList(), 48000, 1000) > 0.9);
+            var jitteredDist = new SineDist(48000, 1000, 0, 0, 0.1);
+            Assert.True(Amp(Enumerable.Range(0, 4800).Select(i => jitteredDist.Signal()).ToList(), 48000, 1000) > 0.45);
+
             var synth = new Synthesizer();
             Assert.Equal(2 * Math.Pow(10, -10 / 20.0), Amp(synth.Signal(4096, 1), 4096, 50), 6);
         }
