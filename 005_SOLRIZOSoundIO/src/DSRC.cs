@@ -78,7 +78,7 @@ namespace SOLRIZO.SoundIO
             // The kernel spans KernelSize input samples each side, measured on the oversampled
             // grid and widened by Fs_IN/Fs_OUT when downsampling so the lower cutoff keeps the
             // same number of sinc lobes. Example: 30 * 4 * 1 gives 2*120+1 = 241 taps.
-            var _KernelSize = 2 * (int)(KernelSize * Oversampling * (Fs_IN / Fs_OUT)) + 1;
+            var _KernelSize = 2 * (int)(KernelSize * Oversampling * Math.Max(1, Fs_IN / Fs_OUT)) + 1;
             var basefreq = Math.Min(Fs_IN, Fs_OUT);
             // Cutoff is 45% of the lower of the two rates, taken as a fraction of the oversampled
             // input rate, so the filter removes both imaging and aliasing. Example: 48000 to 44100
@@ -566,7 +566,7 @@ namespace SOLRIZO.SoundIO
 
             var l1 = Y0;
             var l2 = Y1;
-            var l3 = Y1;
+            var l3 = Y2;
             var x = l1;
             var b = 2 * (l2 - l1);
             var a = l3 - 2 * l2 + l1;
