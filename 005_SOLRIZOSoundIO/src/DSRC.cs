@@ -78,7 +78,7 @@ namespace SOLRIZO.SoundIO
             // The kernel spans KernelSize input samples each side, measured on the oversampled
             // grid and widened by Fs_IN/Fs_OUT when downsampling so the lower cutoff keeps the
             // same number of sinc lobes. Example: 30 * 4 * 1 gives 2*120+1 = 241 taps.
-            var _KernelSize = 2 * (int)(KernelSize * Oversampling * (Fs_IN / Fs_OUT)) + 1;
+            var _KernelSize = 2 * (int)(KernelSize * Oversampling * Math.Max(1, Fs_IN / Fs_OUT)) + 1;
             var basefreq = Math.Min(Fs_IN, Fs_OUT);
             // Cutoff is 45% of the lower of the two rates, taken as a fraction of the oversampled
             // input rate, so the filter removes both imaging and aliasing. Example: 48000 to 44100
@@ -462,7 +462,7 @@ namespace SOLRIZO.SoundIO
             var xx1_2 = xx1 * xx1;
             var xx2_2 = xx2 * xx2;
 
-            var A = (xx1 * (yy0 - yy2) + xx0 * (yy0 + yy2 + yy0 - yy1) + xx2 * (yy1 - yy0)) / (xx0 * (xx2_2 - xx1_2) + xx1 * (xx0_2 - xx2_2) + xx2 * (xx1_2 - xx0_2));
+            var A = (xx1 * (yy0 - yy2) + xx0 * (yy2 - yy1) + xx2 * (yy1 - yy0)) / (xx0 * (xx2_2 - xx1_2) + xx1 * (xx0_2 - xx2_2) + xx2 * (xx1_2 - xx0_2));
             var B = ((yy0 - yy2) - A * (xx0_2 - xx2_2)) / (xx0 - xx2);
             var C = yy0 - B * xx0 - A * xx0_2;
 
@@ -491,7 +491,7 @@ namespace SOLRIZO.SoundIO
             var X1_2 = X1 * X1;
             var X2_2 = X2 * X2;
 
-            var A = (X1 * (Y0 - Y2) + X0 * (Y0 + Y2 + Y0 - Y1) + X2 * (Y1 - Y0)) / (X0 * (X2_2 - X1_2) + X1 * (X0_2 - X2_2) + X2 * (X1_2 - X0_2));
+            var A = (X1 * (Y0 - Y2) + X0 * (Y2 - Y1) + X2 * (Y1 - Y0)) / (X0 * (X2_2 - X1_2) + X1 * (X0_2 - X2_2) + X2 * (X1_2 - X0_2));
             var B = ((Y0 - Y2) - A * (X0_2 - X2_2)) / (X0 - X2);
             var C = Y0 - B * X0 - A * X0_2;
 
@@ -566,7 +566,7 @@ namespace SOLRIZO.SoundIO
 
             var l1 = Y0;
             var l2 = Y1;
-            var l3 = Y1;
+            var l3 = Y2;
             var x = l1;
             var b = 2 * (l2 - l1);
             var a = l3 - 2 * l2 + l1;
@@ -673,7 +673,9 @@ namespace SOLRIZO.SoundIO
 
                     if (Z0.DetectCrossing(0, DoFilter, TargetFrequency))
                     {
-                        T2 = Z0.T2;
+                        // The detector corrects the input period; the same correction scales the
+                        // output period, so the conversion ratio is kept.
+                        T2 = Z0.T2 * T_OUT / T_IN;
                     }
                 }
                 if (!PLL || !DoFilter)

@@ -127,6 +127,23 @@ namespace SOLRIZO.Tests
                 Assert.Equal(block.BufferStatus.NewSamples, reader.SampleCount);
             }
             File.Delete(wav);
+
+            // A new start writes a new file.
+            rec.Start();
+            block = rec.SlidingBuffer(4800, 4800, CancellationToken.None, 0, 0, WaveMath.Left, new SRCSettings());
+            rec.Stop();
+            using (var reader = new WaveFileReader(wav))
+                Assert.Equal(block.BufferStatus.NewSamples, reader.SampleCount);
+            File.Delete(wav);
+
+            // A file that cannot be created is reported, and the measurement goes on.
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            rec.FilePath = Path.Combine(dir, "x.wav");
+            rec.Start();
+            block = rec.SlidingBuffer(4800, 4800, CancellationToken.None, 0, 0, WaveMath.Left, new SRCSettings());
+            rec.Stop();
+            Assert.True(block.BufferStatus.NewSamples >= 4800);
+            Assert.Contains(dir, rec.ErrorMessage);
         }
 
         [Fact]
@@ -257,6 +274,20 @@ namespace SOLRIZO.Tests
             run(new SRCSettings { SRC_Enabled = true, SRC_TargetFs = 96000 });
             run(new SRCSettings { SRC_Enabled = true, SRC_TargetFs = 96000, LeftChannelSync = false });
             Assert.False(r.SRC_Settings.LeftChannelSync);
+
+            // Locked to the carrier, a 96000 output keeps its ratio: 2.002 output samples per input sample.
+            var locked = new DSRC(48000, 96000, 4, false, DSRC.ResampleInterpolationMode.Linear, true, 1000, true, 0);
+            locked.Convert(tone.Signal(9600, ++batch).ToList(), null);
+            Assert.InRange(locked.Convert(tone.Signal(9600, ++batch).ToList(), null).Item1.Count, 19210, 19230);
+        }
+
+        [Fact]
+        public void DSRC_QuadraticsPassThroughTheirPoints()
+        {
+            // Samples of y = x*x at x 1, 2, 3; the Ex form fits the midpoints (1.5, 2.5), (2, 4), (2.5, 6.5).
+            var d = new DSRC(48000, 48000, 4, false, DSRC.ResampleInterpolationMode.Linear, false, 1000, false, 0);
+            Assert.Equal(6.25, d.QuadraticFullInterpolation(1, 1, 2, 4, 3, 9, 2.5, false), 9);
+            Assert.Equal(4, d.QuadraticFullInterpolationEx(1, 1, 2, 4, 3, 9, 2, false), 9);
         }
 
         [Fact]
@@ -281,6 +312,12 @@ namespace SOLRIZO.Tests
             Assert.True(imd.Item1.Max(Math.Abs) < 1.1);
             var pn = new SchemePhaseNoise(48000, -140, -130, -130, 1000, -100).Gen(4800);
             Assert.Equal(0.501, Amp(pn.Item1, 48000, 1000), 2);
+
+            // Phase noise jitters each step around the tone's frequency.
+            var jittered = new Sine(48000, 1000, 0, 0, 0.1);
+            Assert.True(Amp(Enumerable.Range(0, 4800).Select(i => jittered.Signal()).ToList(), 48000, 1000) > 0.9);
+            var jitteredDist = new SineDist(48000, 1000, 0, 0, 0.1);
+            Assert.True(Amp(Enumerable.Range(0, 4800).Select(i => jitteredDist.Signal()).ToList(), 48000, 1000) > 0.45);
 
             var synth = new Synthesizer();
             Assert.Equal(2 * Math.Pow(10, -10 / 20.0), Amp(synth.Signal(4096, 1), 4096, 50), 6);
