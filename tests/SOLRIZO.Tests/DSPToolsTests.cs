@@ -247,7 +247,7 @@ namespace SOLRIZO.Tests
                 new XElement("item", new XAttribute("name", "DGain_6_0"), new XAttribute("addr", "2"), new XElement("dec", "0"), new XElement("hex", "0")),
                 new XElement("label", new XAttribute("name", "Output1"), new XAttribute("text", "Tweeter L")),
                 new XElement("fir", new XAttribute("name", "FIR_5"), new XAttribute("addr", "3"),
-                    new XElement("para", new XAttribute("count", "2"), new XAttribute("rows", "1"), new XElement("subpara", new XAttribute("row", "0"), "1,0"))),
+                    new XElement("para", new XAttribute("count", "2"), new XAttribute("rows", "1"), new XElement("subpara", new XAttribute("row", "0"), "0.5,-0.0625"))),
                 Filter("PEQ_5_1", 10), Filter("PEQ_6_1", 11), Filter("BPF_5_1", 12), Filter("BPF_6_1", 13), Filter("BPF_5_5", 14), Filter("BPF_6_5", 15));
             string path = Temp(xml.ToString());
 
@@ -268,6 +268,7 @@ namespace SOLRIZO.Tests
             Assert.Equal((double)peq.Biquad.b0, (double)peq5.Biquads[0].b0, 15);
             Assert.Equal((double)peq.Biquad.a1, (double)peq5.Biquads[0].a1, 15);
             Assert.Equal(2000, saved.Filters.Single(a => a.name == "BPF_6_1").F);
+            Assert.Equal(new[] { 0.5, -0.0625 }, saved.FIRs[0].Taps);
             Assert.Equal(-4, Db(device.GetIFilterGroup(ChannelGroup.Tweeter)[0].Calculate(1234)), 6);
         }
 

@@ -81,7 +81,7 @@ namespace SOLRIZO.Tools.Filters.Devices
                 {
                     StringBuilder sb = new StringBuilder();
                     for (int i = pos; i < pos + 20 && i < Taps.Length; i++)
-                        sb.Append(string.Format("{0:00000000},", Taps[i]));
+                        sb.Append(string.Format("{0:0.#####################},", Taps[i]));
                     pos += 20;
                     // Drops the trailing comma left after the last value in the row.
                     sb.Remove(sb.Length - 1, 1);
