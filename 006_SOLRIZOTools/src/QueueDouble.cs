@@ -158,16 +158,19 @@ namespace SOLRIZO.Tools
                 T = Capacity;
             }
 
-            // Pulls T in by 4 so the four-step unrolled loop below stops before running past T.
-            if (T > 10) { T = T - 4; }
+            // The four-step unrolled loop below stops at T4, the last whole group of four before
+            // T; the one-step loop after it takes the rest.
+            int T4 = H + (T - H) / 4 * 4;
 
-            for (int i = H; i < T;) 
+            for (int i = H; i < T4;) 
             {
-                _array[i] += (vals[++i - H] * mul);
-                _array[i] += (vals[++i - H] * mul);
-                _array[i] += (vals[++i - H] * mul);
-                _array[i] += (vals[++i - H] * mul);
+                _array[i] += (vals[i++ - H] * mul);
+                _array[i] += (vals[i++ - H] * mul);
+                _array[i] += (vals[i++ - H] * mul);
+                _array[i] += (vals[i++ - H] * mul);
             }
+            for (int i = T4; i < T; i++)
+                _array[i] += (vals[i - H] * mul);
             
         }
 

@@ -312,6 +312,9 @@ namespace SOLRIZO.Tests
             q.Enqueue(1);
             Assert.Equal(0, q.Dequeue());
             Assert.Equal(6, q.Count);
+            var s = new QueueDouble(8);
+            s.MultiplyAddS(1, new[] { 1.0, 2, 3, 4, 5 }, 2);
+            Assert.Equal(new[] { 0.0, 2, 4, 6, 8, 10, 0, 0 }, s._array);
 
             Assert.Equal(6, Permutator.Permute(3).Select(p => string.Join("", p)).Distinct().Count());
             Assert.Equal(8, Permutator.PermuteAll(3, 1).Count);
