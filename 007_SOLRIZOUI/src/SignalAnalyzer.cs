@@ -1142,7 +1142,7 @@ namespace SOLRIZO.UI
                             SumPower += P;
                             SumCount += 1;
 
-                            if (i == start)
+                            if (SumCount == 1)
                             {
                                 MinPower = P;
                                 MaxPower = P;
@@ -1180,7 +1180,7 @@ namespace SOLRIZO.UI
                             SumPower += P;
                             SumCount += 1;
 
-                            if (i == start)
+                            if (SumCount == 1)
                             {
                                 MinPower = P;
                                 MaxPower = P;

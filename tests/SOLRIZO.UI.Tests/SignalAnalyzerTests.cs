@@ -56,6 +56,21 @@ namespace SOLRIZO.UI.Tests
         }
 
         [Fact]
+        public void OverlappingMarkers_CountEachBinOnceAndKeepTheirMinimum()
+        {
+            var markers = new Dictionary<string, Marker>
+            {
+                ["M1"] = Marker.Span(Marker.MarkerCategory.Marker, "M1", "", 90 * BW, 100 * BW),
+                ["M2"] = Marker.Span(Marker.MarkerCategory.Marker, "M2", "", 100 * BW, 110 * BW)
+            };
+            var m2 = Analyze(Floor((105, 1e-6)), SignalAnalyzerMode.Off, markers).Markers["M2"].Data;
+
+            Assert.Equal(10, m2.Bins);
+            Assert.Equal(1e-10, m2.MinPower);
+            Assert.Equal(1e-6, m2.MaxPower);
+        }
+
+        [Fact]
         public void Imd_FindsBothCarriersAndTheirProducts()
         {
             var v = Analyze(Tones((34, 0), (597, -12), (563, -60), (631, -60), (529, -80), (665, -80)), SignalAnalyzerMode.IMD);
