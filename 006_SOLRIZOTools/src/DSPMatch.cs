@@ -799,7 +799,7 @@ namespace SOLRIZO.Tools
                     MatchMode.TransferFunction
                     );
 
-            BiquadMatch matchBiquad = FindFast(targetFunc, funcType, Funcs[funcType], 96000, F, seq.dbr, seq.fr, seq.qr);
+            BiquadMatch matchBiquad = FindFast(targetFunc, funcType, Funcs[funcType], Fs, F, seq.dbr, seq.fr, seq.qr);
 
             return (new Tuple<string, BiquadMatch>(
                                 "",

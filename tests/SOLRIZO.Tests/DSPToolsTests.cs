@@ -166,6 +166,9 @@ namespace SOLRIZO.Tests
             Assert.InRange(fit.F, 1900, 2100);
             Assert.InRange(fit.dB, -4.5, -3.5);
             Assert.InRange(fit.Q, 1.3, 1.7);
+
+            var high = new DSPMatch(48000).FindMatch(new TransferFunction(new PEQFunction(P(12000, -4, 1.5), 48000), F), FilterClass.PEQ, F).Item2;
+            Assert.Equal(-4, Db(new GenericBiquadFunction(high.BiquadSlow, 48000).Calculate(12000)), 0);
         }
 
         [Fact]
