@@ -236,6 +236,7 @@ namespace SOLRIZO.Tests
             double[] y = (x0 * x0.Inverse()).impulse;
             Assert.Equal(1, y[15], 3);
             Assert.InRange(y.Where((v, n) => n != 15).Max(v => Math.Abs(v)), 0, 1e-3);
+            Assert.Equal(2, (x0 * (2.0 / x0)).impulse[15], 3);
         }
 
         private static XElement Filter(string name, int addr) => new XElement("filter", new XAttribute("name", name), new XAttribute("addr", addr),

@@ -397,7 +397,7 @@ namespace SOLRIZO.Tools.Filters
         }
         public static Impulse operator /(double B, Impulse A)
         {
-            return A.Multiply(1 / B);
+            return A.Inverse().Multiply(B);
         }
     }
 }
