@@ -61,7 +61,7 @@ namespace SOLRIZO.Tools.Filters
         {
             var b = Enumerable.Repeat(0, samples).Select(a => (double)a).ToArray();
             b[position] = 1;
-            return new Impulse() { impulse = b };
+            return new Impulse() { impulse = b, origin = position };
         }
         public Impulse Normalize()
         {
