@@ -267,7 +267,9 @@ namespace SOLRIZO.UI.DX11
 
             // WriteDiscard needs a Dynamic texture with CPU write access, which is how initBuffer
             // creates tex1. The previous contents are discarded, so every mapped row has to be
-            // rewritten.
+            // rewritten. The map hands back a new stream, so the one held so far is released
+            // first.
+            Utilities.Dispose(ref dataStream);
             DataBox dBox = context.MapSubresource(tex1, 0, MapMode.WriteDiscard, MapFlags.None, out dataStream);
 
 
@@ -333,6 +335,7 @@ dataStream.Write(bitmap.pixelBuffer,i * bmpW * 4, bmpW * 4);
             // register 0.
             context.PixelShader.SetShaderResource(0, tex1View);
 
+            Utilities.Dispose(ref vertices);
             vertices = SharpDX.Direct3D11.Buffer.Create(_device, BindFlags.VertexBuffer, new[]
             {
                 new Vector4(-1f, 3f, 1.0f, 1)      , new Vector4(bmpW, bmpH, 0,1),
@@ -438,6 +441,7 @@ dataStream.Write(bitmap.pixelBuffer,i * bmpW * 4, bmpW * 4);
                         this._renderTargetView.Dispose();
                         this._renderTargetView = null;
                     }
+                    frontRenderView2D.Dispose();
                 }
 
                 if (this._renderTargetView == null)
@@ -457,6 +461,7 @@ dataStream.Write(bitmap.pixelBuffer,i * bmpW * 4, bmpW * 4);
                     // This opens the D3D11Image's surface on this device through its shared
                     // handle, so drawing goes straight into what WPF composes.
                     this.directx11Texture = this._device.OpenSharedResource<Texture2D>(resource.SharedHandle);
+                    resource.Dispose();
                     this._renderTargetView = new RenderTargetView(this._device, this.directx11Texture);
 
                     // The viewport follows the control's pixel size instead of the bitmap size set
