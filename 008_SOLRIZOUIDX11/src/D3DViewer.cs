@@ -488,7 +488,9 @@ dataStream.Write(bitmap.pixelBuffer,i * bmpW * 4, bmpW * 4);
         {
             try
             {
-                if (System.ComponentModel.DesignerProperties.GetIsInDesignMode(this))
+                // In the designer the constructor creates no D3D11Image. The designer check reads
+                // a dependency property, which throws on the finalizer thread.
+                if (InteropImage == null)
                 {
                     return;
                 }
