@@ -26,7 +26,7 @@ namespace SOLRIZO.Tools.Filters.Devices
 
         public static ChannelMask ChannelConfiguration()
         {
-            var subkey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\EqualizerAPO\Configuration Editor");
+            using var subkey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\EqualizerAPO\Configuration Editor");
             var value = subkey?.GetValue("selectedChannelMask");
             // A missing key or value maps to Unknown, which ChannelList treats as stereo.
             if (value == null) { return ChannelMask.Unknown; }
