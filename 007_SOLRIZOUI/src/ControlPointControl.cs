@@ -264,9 +264,7 @@ namespace SOLRIZO.UI
                 DescRec.Visibility = Visibility.Collapsed;
                 DescGrid.Visibility = Visibility.Collapsed;
                 isLegendVisible = false;
-                // Unlike the mouse handlers, this call does not check OnPreview for null, so
-                // hiding a visible legend throws when no handler is attached.
-                OnPreview(this, this.Name, false);
+                OnPreview?.Invoke(this, this.Name, false);
             }
         }
 
