@@ -1626,7 +1626,6 @@ namespace SOLRIZO.UI
                     return;
                 }
 
-                StoreScale();
                 // Start frequency rounds outward down and stop outward up, and the same for
                 // magnitude. If the snapped start is not below the stop, the zoom is skipped.
                 if ((int)this.GetClosestVal<FreqStart>(false, Axis.DefaultX.Point2Val(left)) >= (int)this.GetClosestVal<FreqStop>(true, Axis.DefaultX.Point2Val(right))
@@ -1634,6 +1633,7 @@ namespace SOLRIZO.UI
                 {
                     return;
                 }
+                StoreScale();
 
 
 
