@@ -1722,6 +1722,8 @@ namespace SOLRIZO.UI
             }
             catch (Exception)
             {
+                if (MoveEllipse != null) { MoveEllipse.IsDragging = false; MoveEllipse.HideLegend(); }
+                MoveEllipse = null;
             }
 
             // From here the press is on empty space. Move is set even though no point is held.
