@@ -948,9 +948,9 @@ namespace SOLRIZO.UI
                     }
 
 
-                    // The window grows by one bin per call until stop reaches bw, and after that
-                    // it slides by moving start, so it keeps a fixed width.
-                    if (stop < bw) actual_bw++; else start++;
+                    // The window grows by one bin per call until it is bw bins wide, and after
+                    // that it slides by moving start, so it keeps a fixed width.
+                    if (stop - start < bw) actual_bw++; else start++;
                     stop++;
                     
                 }
