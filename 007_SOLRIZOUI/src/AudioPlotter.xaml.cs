@@ -1626,7 +1626,6 @@ namespace SOLRIZO.UI
                     return;
                 }
 
-                StoreScale();
                 // Start frequency rounds outward down and stop outward up, and the same for
                 // magnitude. If the snapped start is not below the stop, the zoom is skipped.
                 if ((int)this.GetClosestVal<FreqStart>(false, Axis.DefaultX.Point2Val(left)) >= (int)this.GetClosestVal<FreqStop>(true, Axis.DefaultX.Point2Val(right))
@@ -1634,6 +1633,7 @@ namespace SOLRIZO.UI
                 {
                     return;
                 }
+                StoreScale();
 
 
 
@@ -1722,6 +1722,8 @@ namespace SOLRIZO.UI
             }
             catch (Exception)
             {
+                if (MoveEllipse != null) { MoveEllipse.IsDragging = false; MoveEllipse.HideLegend(); }
+                MoveEllipse = null;
             }
 
             // From here the press is on empty space. Move is set even though no point is held.

@@ -948,9 +948,9 @@ namespace SOLRIZO.UI
                     }
 
 
-                    // The window grows by one bin per call until stop reaches bw, and after that
-                    // it slides by moving start, so it keeps a fixed width.
-                    if (stop < bw) actual_bw++; else start++;
+                    // The window grows by one bin per call until it is bw bins wide, and after
+                    // that it slides by moving start, so it keeps a fixed width.
+                    if (stop - start < bw) actual_bw++; else start++;
                     stop++;
                     
                 }
@@ -1142,7 +1142,7 @@ namespace SOLRIZO.UI
                             SumPower += P;
                             SumCount += 1;
 
-                            if (i == start)
+                            if (SumCount == 1)
                             {
                                 MinPower = P;
                                 MaxPower = P;
@@ -1180,7 +1180,7 @@ namespace SOLRIZO.UI
                             SumPower += P;
                             SumCount += 1;
 
-                            if (i == start)
+                            if (SumCount == 1)
                             {
                                 MinPower = P;
                                 MaxPower = P;

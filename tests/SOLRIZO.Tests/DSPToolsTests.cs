@@ -166,6 +166,9 @@ namespace SOLRIZO.Tests
             Assert.InRange(fit.F, 1900, 2100);
             Assert.InRange(fit.dB, -4.5, -3.5);
             Assert.InRange(fit.Q, 1.3, 1.7);
+
+            var high = new DSPMatch(48000).FindMatch(new TransferFunction(new PEQFunction(P(12000, -4, 1.5), 48000), F), FilterClass.PEQ, F).Item2;
+            Assert.Equal(-4, Db(new GenericBiquadFunction(high.BiquadSlow, 48000).Calculate(12000)), 0);
         }
 
         [Fact]
@@ -233,6 +236,7 @@ namespace SOLRIZO.Tests
             double[] y = (x0 * x0.Inverse()).impulse;
             Assert.Equal(1, y[15], 3);
             Assert.InRange(y.Where((v, n) => n != 15).Max(v => Math.Abs(v)), 0, 1e-3);
+            Assert.Equal(2, (x0 * (2.0 / x0)).impulse[15], 3);
         }
 
         private static XElement Filter(string name, int addr) => new XElement("filter", new XAttribute("name", name), new XAttribute("addr", addr),
@@ -247,7 +251,7 @@ namespace SOLRIZO.Tests
                 new XElement("item", new XAttribute("name", "DGain_6_0"), new XAttribute("addr", "2"), new XElement("dec", "0"), new XElement("hex", "0")),
                 new XElement("label", new XAttribute("name", "Output1"), new XAttribute("text", "Tweeter L")),
                 new XElement("fir", new XAttribute("name", "FIR_5"), new XAttribute("addr", "3"),
-                    new XElement("para", new XAttribute("count", "2"), new XAttribute("rows", "1"), new XElement("subpara", new XAttribute("row", "0"), "1,0"))),
+                    new XElement("para", new XAttribute("count", "2"), new XAttribute("rows", "1"), new XElement("subpara", new XAttribute("row", "0"), "0.5,-0.0625"))),
                 Filter("PEQ_5_1", 10), Filter("PEQ_6_1", 11), Filter("BPF_5_1", 12), Filter("BPF_6_1", 13), Filter("BPF_5_5", 14), Filter("BPF_6_5", 15));
             string path = Temp(xml.ToString());
 
@@ -268,6 +272,7 @@ namespace SOLRIZO.Tests
             Assert.Equal((double)peq.Biquad.b0, (double)peq5.Biquads[0].b0, 15);
             Assert.Equal((double)peq.Biquad.a1, (double)peq5.Biquads[0].a1, 15);
             Assert.Equal(2000, saved.Filters.Single(a => a.name == "BPF_6_1").F);
+            Assert.Equal(new[] { 0.5, -0.0625 }, saved.FIRs[0].Taps);
             Assert.Equal(-4, Db(device.GetIFilterGroup(ChannelGroup.Tweeter)[0].Calculate(1234)), 6);
         }
 
@@ -311,6 +316,9 @@ namespace SOLRIZO.Tests
             q.Enqueue(1);
             Assert.Equal(0, q.Dequeue());
             Assert.Equal(6, q.Count);
+            var s = new QueueDouble(8);
+            s.MultiplyAddS(1, new[] { 1.0, 2, 3, 4, 5 }, 2);
+            Assert.Equal(new[] { 0.0, 2, 4, 6, 8, 10, 0, 0 }, s._array);
 
             Assert.Equal(6, Permutator.Permute(3).Select(p => string.Join("", p)).Distinct().Count());
             Assert.Equal(8, Permutator.PermuteAll(3, 1).Count);

@@ -61,7 +61,7 @@ namespace SOLRIZO.Tools.Filters
         {
             var b = Enumerable.Repeat(0, samples).Select(a => (double)a).ToArray();
             b[position] = 1;
-            return new Impulse() { impulse = b };
+            return new Impulse() { impulse = b, origin = position };
         }
         public Impulse Normalize()
         {
@@ -397,7 +397,7 @@ namespace SOLRIZO.Tools.Filters
         }
         public static Impulse operator /(double B, Impulse A)
         {
-            return A.Multiply(1 / B);
+            return A.Inverse().Multiply(B);
         }
     }
 }
