@@ -172,8 +172,9 @@ namespace SA01 {
             // TextBlock and is set first, so the preview raised by the digits carries it; a sign
             // change that leaves the digits as they are raises the preview here.
             string digits = $"{Math.Round(Math.Abs(newValue), 2)}";
-            bool signOnly = textBox.Text == digits && sign.Text != (newValue < 0 ? "-" : "");
-            sign.Text = newValue < 0 ? "-" : "";
+            string newSign = newValue < 0 ? "-" : "";
+            bool signOnly = textBox.Text == digits && sign.Text != newSign;
+            sign.Text = newSign;
             textBox.Text = digits;
             if(signOnly) { OnPreviewChange?.Invoke(GetStringValue()); }
         }
