@@ -6,7 +6,6 @@ using System.Windows;
 namespace SA01 {
     public partial class WSTest : Window {
         WebServer ws;
-        Random R = new Random();
         public WSTest() {
             InitializeComponent();
         }
